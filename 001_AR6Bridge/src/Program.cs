@@ -58,7 +58,7 @@ namespace AR6Bridge
                 if (commandArgs.Length < 1)
                 {
                     // With no arguments the process ends with exit code 0 and prints nothing else.
-                    Application.Exit();
+                    Environment.Exit(0);
                     return;
                 }
 

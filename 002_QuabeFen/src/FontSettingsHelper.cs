@@ -4,7 +4,7 @@ using System.Linq;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Storage;
-using ZendeNor;
+using QuabeFen;
 
 namespace QuabeFen;
 
@@ -136,7 +136,7 @@ public static class FontSettingsHelper
             // values.
             var fontFamilyIndex = AppSettings.Get("FontFamilyIndex", 0);
             var fontSizeIndex = AppSettings.Get("FontSizeIndex", 0);
-            var fontWeightIndex = AppSettings.Get("FontWeightIndex", 0);
+            var fontWeightIndex = AppSettings.Get("FontWeightIndex", 1);
             var normalBackgroundLineColor = AppSettings.Get("NormalBackgroundLineColor", "#FFFFFF");
             var normalTextLineColor = AppSettings.Get("NormalTextLineColor", "#000000");
             var selectedBackgroundLineColor = AppSettings.Get("SelectedBackgroundLineColor", "#00FFFF");
@@ -197,8 +197,8 @@ public static class FontSettingsHelper
 
             /* Normal line styles (targets .cLine from CustomerScreen.html) */
             .cLine {{
-                background-color: {normalBackgroundLineColor} !important;
-                color: {normalTextLineColor} !important;
+                background-color: {ConvertToCssColor(normalBackgroundLineColor)} !important;
+                color: {ConvertToCssColor(normalTextLineColor)} !important;
                 font-family: {fontFamilyCss} !important;
                 font-size: {fontSizeCss} !important;
                 font-weight: {fontWeight} !important;
@@ -206,8 +206,8 @@ public static class FontSettingsHelper
 
             /* Selected line styles (targets .cLineSelected from CustomerScreen.html) */
             .cLineSelected {{
-                background-color: {selectedBackgroundLineColor} !important;
-                color: {selectedTextLineColor} !important;
+                background-color: {ConvertToCssColor(selectedBackgroundLineColor)} !important;
+                color: {ConvertToCssColor(selectedTextLineColor)} !important;
             }}
 
             /* Apply to all child elements inside lines */
@@ -291,7 +291,7 @@ public static class FontSettingsHelper
                 var green = System.Convert.ToByte(hexColor.Substring(4, 2), 16);
                 var blue = System.Convert.ToByte(hexColor.Substring(6, 2), 16);
                 var alphaF = System.Math.Round(alpha / 255.0, 3);
-                return $"rgba({red}, {green}, {blue}, {alphaF})";
+                return $"rgba({red}, {green}, {blue}, {alphaF.ToString(System.Globalization.CultureInfo.InvariantCulture)})";
             }
             else if (hexColor.Length == 6)
             {

@@ -97,7 +97,7 @@ namespace QuabeFen
 
         private Border CreateImageFrame(string imageFilePath)
         {
-            var fileName = Path.GetFileName(imageFilePath);
+            var fileName = System.IO.Path.GetFileName(imageFilePath);
 
             // This path-based source is kept when the file does not exist. The catch below also
             // sets it when reading throws.
@@ -487,9 +487,11 @@ namespace QuabeFen
         {
             try
             {
-                // This confirmation always uses the page's own DisplayAlert and never
-                // ConfirmDeleteHandler.
-                var confirm = await MainThread.InvokeOnMainThreadAsync(() => DisplayAlert(
+                // When only the Content is hosted, this page's own DisplayAlert can't show, so the
+                // question goes through the host's handler as the single delete's does, naming every image.
+                var confirm = ConfirmDeleteHandler != null
+                    ? await ConfirmDeleteHandler(string.Join(", ", _imageFiles), string.Join(", ", _imageFiles.Select(System.IO.Path.GetFileName)))
+                    : await MainThread.InvokeOnMainThreadAsync(() => DisplayAlert(
                     LocalizationHelper.GetText("ConfirmDeleteAllImages", _currentLanguage),
                     LocalizationHelper.GetText("ConfirmDeleteAllImagesMessage", _currentLanguage),
                     LocalizationHelper.GetText("Ok", _currentLanguage),

@@ -5,7 +5,7 @@ using Microsoft.Maui;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Controls;
 using QuabeFen.Helpers;
-using Super4_MAUI;
+using QuabeFen;
 using Microsoft.Maui.Media;
 using Microsoft.Maui.ApplicationModel;
 using System;
@@ -92,7 +92,7 @@ public partial class MainPage : ContentPage
 
             FontFamilyPicker.SelectedIndex = AppSettings.Get("FontFamilyIndex", 0);
             FontSizePicker.SelectedIndex = AppSettings.Get("FontSizeIndex", 0);
-            FontWeightPicker.SelectedIndex = AppSettings.Get("FontWeightIndex", 0);
+            FontWeightPicker.SelectedIndex = AppSettings.Get("FontWeightIndex", 1);
             NormalLineColorButton.BackgroundColor = Microsoft.Maui.Graphics.Color.FromArgb(AppSettings.Get("NormalBackgroundLineColor", "#FFFFFF"));
             NormalLineColorButton.TextColor = Microsoft.Maui.Graphics.Color.FromArgb(AppSettings.Get("NormalTextLineColor", "#000000"));
             SelectedLineColorButton.BackgroundColor = Microsoft.Maui.Graphics.Color.FromArgb(AppSettings.Get("SelectedBackgroundLineColor", "#00FFFF"));
@@ -713,7 +713,7 @@ public partial class MainPage : ContentPage
             _ = Task.Run(async () =>
             {
                 await Task.Delay(1200);
-                await MainThread.InvokeOnMainThreadAsync(async () => await InjectIframeObserver());
+                await MainThread.InvokeOnMainThreadAsync(async () => await RefreshFooterAndHeaderDataInternalAsync());
             });
         }
         catch (Exception ex)
@@ -775,13 +775,7 @@ public partial class MainPage : ContentPage
     {
         try
         {
-            if (Windows.UI.Xaml.Window.Current == null)
-            {
-                Logger.Warning("UpdateCustomerScreenDisplay - Main window not available yet");
-                return;
-            }
-
-            await Super4_MAUI.MainView.RefreshCustomerScreenConfiguration();
+            await UpdateCustomerScreenAsync(orderJson);
             Logger.Info("UpdateCustomerScreenDisplay - Customer screen updated");
         }
         catch (Exception ex)

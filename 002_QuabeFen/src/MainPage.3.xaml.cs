@@ -132,7 +132,7 @@ namespace QuabeFen
                 // Update error button if visible
                 if (ErrorOverlay != null && ErrorOverlay.IsVisible)
                 {
-                    if (_currentErrorButtonMode == ErrorButtonMode.ConfigSettings)
+                    if (_currentErrorButtonMode == ErrorButtonMode.Settings)
                     {
                         if (ErrorConfigButton != null)
                         {
@@ -171,6 +171,9 @@ namespace QuabeFen
             {
                 // Method 1: Update MAUI page title
                 this.Title = title;
+
+                // Method 2: Update the native window title bar
+                UpdateWindowTitle(title);
                 
                 // Method 3: Add delayed update to ensure title sticks
                 _ = Task.Run(async () =>
@@ -338,8 +341,8 @@ namespace QuabeFen
                                 var workArea = displayArea.WorkArea;
                                 
                                 // Ensure the saved position is still valid (within screen bounds)
-                                int maxX = workArea.Width - Math.Min(savedWidth, workArea.Width);
-                                int maxY = workArea.Height - Math.Min(savedHeight, workArea.Height);
+                                int maxX = workArea.X + workArea.Width - Math.Min(savedWidth, workArea.Width);
+                                int maxY = workArea.Y + workArea.Height - Math.Min(savedHeight, workArea.Height);
                                 
                                 int validX = Math.Max(workArea.X, Math.Min(savedX, maxX));
                                 int validY = Math.Max(workArea.Y, Math.Min(savedY, maxY));
@@ -505,6 +508,10 @@ namespace QuabeFen
             }
         }
 
+        // Language codes in LanguagePicker order; the panel has no "set as default language" box, so it stays unchecked
+        private readonly List<LanguageOption> _languages = [new("pt"), new("en"), new("es")];
+        private readonly Microsoft.Maui.Controls.CheckBox LanguageSetDefaultCheckBox = new();
+
         private async void OnOkApplyClicked(object sender, EventArgs e)
         {
             try
@@ -516,8 +523,8 @@ namespace QuabeFen
                 bool selectedFullscreen = FullscreenStartupSwitch.IsToggled;
 
                 // Get current selected language from UI
-                var currentLanguage = (LanguageComboBox.SelectedIndex >= 0 && LanguageComboBox.SelectedIndex < _languages.Count)
-                    ? _languages[LanguageComboBox.SelectedIndex].Code
+                var currentLanguage = (LanguagePicker.SelectedIndex >= 0 && LanguagePicker.SelectedIndex < _languages.Count)
+                    ? _languages[LanguagePicker.SelectedIndex].Code
                     : "pt";
 
                 Logger.Info($"Language selection - Current: {AppSettings.Get("AppLanguage", "pt")}, Selected: {currentLanguage}");

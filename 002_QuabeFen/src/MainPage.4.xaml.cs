@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using System.Linq;
 using QuabeFen.Services;
 using QuabeFen.Helpers;
-using QuabeFen.Data;
+using QuabeFen;
 
 namespace QuabeFen;
 
@@ -409,11 +409,11 @@ public partial class MainPage : ContentPage
 
     private void OnResetToDefaultsClicked(object sender, EventArgs e)
     {
-        // Each colour falls back to white background and black text when its default key is
-        // missing. The stored value must parse with Color.FromArgb.
+        // Each colour falls back to the page's defaults (white/black normal, cyan/black selected)
+        // when its default key is missing. The stored value must parse with Color.FromArgb.
         NormalLineColorButton.BackgroundColor = Color.FromArgb(AppSettings.Get("DefaultNormalBackgroundLineColor", "#FFFFFFFF"));
         NormalLineColorButton.TextColor = Color.FromArgb(AppSettings.Get("DefaultNormalTextLineColor", "#FF000000"));
-        SelectedLineColorButton.BackgroundColor = Color.FromArgb(AppSettings.Get("DefaultSelectedBackgroundLineColor", "#FFFFFFFF"));
+        SelectedLineColorButton.BackgroundColor = Color.FromArgb(AppSettings.Get("DefaultSelectedBackgroundLineColor", "#FF00FFFF"));
         SelectedLineColorButton.TextColor = Color.FromArgb(AppSettings.Get("DefaultSelectedTextLineColor", "#FF000000"));
     }
 
@@ -528,12 +528,12 @@ public partial class MainPage : ContentPage
             AppSettings.Set("FontFamilyIndex", FontFamilyPicker.SelectedIndex);
             AppSettings.Set("FontSizeIndex", FontSizePicker.SelectedIndex);
             AppSettings.Set("FontWeightIndex", FontWeightPicker.SelectedIndex);
-            // With the prefix, the value is stored as "#AARRGGBB", for example "#FF000000". This
+            // With alpha included, the value is stored as "#AARRGGBB", for example "#FF000000". This
             // is the same form that Color.FromArgb reads back in the reset handler.
-            AppSettings.Set("NormalBackgroundLineColor", NormalLineColorButton.BackgroundColor.ToArgbHex(removePrefix: false));
-            AppSettings.Set("NormalTextLineColor", NormalLineColorButton.TextColor.ToArgbHex(removePrefix: false));
-            AppSettings.Set("SelectedBackgroundLineColor", SelectedLineColorButton.BackgroundColor.ToArgbHex(removePrefix: false));
-            AppSettings.Set("SelectedTextLineColor", SelectedLineColorButton.TextColor.ToArgbHex(removePrefix: false));
+            AppSettings.Set("NormalBackgroundLineColor", NormalLineColorButton.BackgroundColor.ToArgbHex(includeAlpha: true));
+            AppSettings.Set("NormalTextLineColor", NormalLineColorButton.TextColor.ToArgbHex(includeAlpha: true));
+            AppSettings.Set("SelectedBackgroundLineColor", SelectedLineColorButton.BackgroundColor.ToArgbHex(includeAlpha: true));
+            AppSettings.Set("SelectedTextLineColor", SelectedLineColorButton.TextColor.ToArgbHex(includeAlpha: true));
             await Task.Delay(50);
         }
         catch (Exception ex)

@@ -319,7 +319,7 @@ public partial class MainPage : ContentPage
     /// and colour settings. In both cases the panel stays open. As an async void handler, it must
     /// catch everything itself.
     /// </summary>
-    private async void OnApplyChangesClicked(object? sender, EventArgs e)
+    internal async void OnApplyChangesClicked(object? sender, EventArgs e)
     {
         try
         {
@@ -350,7 +350,7 @@ public partial class MainPage : ContentPage
             else
             {
                 // Add protocol if missing
-                if (!url.StartsWith("http://") && !url.StartsWith("https://"))
+                if (!url.Contains("://"))
                 {
                     url = "http://" + url;
                 }

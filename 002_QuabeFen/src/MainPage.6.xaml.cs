@@ -12,6 +12,7 @@ public partial class MainPage : ContentPage
 {
     private enum ErrorButtonMode
     {
+        None,
         Settings,
         OK
     }

@@ -653,7 +653,7 @@ namespace QuabeFen
                 HeightRequest = 40
             };
             Grid.SetColumn(testButton, 2);
-            testButton.Clicked += OnTestClicked;
+            testButton.Clicked += OnSettingsTestClicked;
             customerActionsGrid.Children.Add(testButton);
 
             CustomerScreenTabContent.Children.Add(customerActionsGrid);
@@ -730,7 +730,7 @@ namespace QuabeFen
                 HorizontalOptions = LayoutOptions.End
             };
             Grid.SetColumn(ApplyButton, 2);
-            ApplyButton.Clicked += OnOkApplyClicked;
+            ApplyButton.Clicked += OnApplyChangesClicked;
             configFooter.Children.Add(ApplyButton);
 
             configPanel.Children.Add(configFooter);

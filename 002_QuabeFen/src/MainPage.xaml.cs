@@ -444,7 +444,7 @@ namespace QuabeFen
                 // Fallback: just update the message
                 string currentLanguage = AppSettings.Get("AppLanguage", "pt");
                 // If the browser cannot be opened, the heading shows a fallback text instead.
-                LoadingLabel.Text = LocalizationHelper.GetText("WebViewErrorFallback", currentLanguage);
+                LoadingLabel.Text = LocalizationHelper.GetText("ManualDownloadFallback", currentLanguage);
             }
         }
 

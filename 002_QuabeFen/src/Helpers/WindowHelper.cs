@@ -38,8 +38,8 @@ public static class WindowHelper
                 int savedWidth = AppSettings.Get("WindowWidth", 1280);
                 int savedHeight = AppSettings.Get("WindowHeight", 800);
 
-                // Account for toolbar height: add toolbarHeight to Y to preserve video area start position
-                int adjustedY = savedY >= 0 ? savedY + toolbarHeight : savedY;
+                // WindowY is the AppWindow.Position.Y that MoveAndResize takes back: no toolbar offset
+                int adjustedY = savedY;
 
                 Logger.Info($"WindowHelper - Restoring window: X={savedX}, Y_window={savedY}, Y_adjusted={adjustedY}, W={savedWidth}, H={savedHeight}, toolbarH={toolbarHeight}");
 
@@ -56,7 +56,6 @@ public static class WindowHelper
                     {
                         var workArea = displayArea.WorkArea;
 
-                        // Use adjustedY to account for toolbar height
                         var maxX = workArea.X + workArea.Width - savedWidth;
                         var maxY = workArea.Y + workArea.Height - savedHeight;
                         var x = Math.Max(workArea.X, Math.Min(savedX, maxX));

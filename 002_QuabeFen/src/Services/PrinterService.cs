@@ -115,15 +115,15 @@ namespace QuabeFen.Services
 
                 var startTime = DateTime.Now;
                 
-                // Step 1: Preprocess images in the text
-                var processedText = PreprocessReceiptImages(receiptText, 384, centerImages);
+                // Step 1: Apply STRICT auto-reset formatting (before the images, so it never runs over raster bytes)
+                var processedText = ApplyAutoResetFormatting(receiptText);
+                Logger.Info($"PrintEscText - ESC/POS formatting applied, length: {processedText.Length}");
+                
+                // Step 2: Preprocess images in the text
+                processedText = PreprocessReceiptImages(processedText, 384, centerImages);
                 // Images are scaled to at most 384 pixels wide, and narrower images keep their
                 // size.
                 Logger.Info($"PrintEscText - Image preprocessing completed, processed length: {processedText.Length}");
-                
-                // Step 2: Apply STRICT auto-reset formatting
-                processedText = ApplyAutoResetFormatting(processedText);
-                Logger.Info($"PrintEscText - ESC/POS formatting applied, final length: {processedText.Length}");
                 
                 // Step 3: Force cut ONLY if no cut command was found in original text
                 if (forceCut)
@@ -639,8 +639,6 @@ namespace QuabeFen.Services
             bool isUnderline = false;
             bool isDoubleSize = false;
 
-            // The scan also sees raster bytes inserted by PreprocessReceiptImages when called from
-            // PrintEscText.
             for (int i = 0; i < escPosText.Length; i++)
             {
                 char c = escPosText[i];

@@ -4,7 +4,7 @@ using System.Text.Json;
 using System.IO;
 using System.Runtime.InteropServices.WindowsRuntime;
 using QuabeFen.Services;
-using Logger = QuabeFen.Services.Logger;
+using Logger = QuabeFen.Logger;
 
 namespace QuabeFen.Platforms.Windows
 {
@@ -206,15 +206,11 @@ namespace QuabeFen.Platforms.Windows
                 {
                     if (root.TryGetProperty("params", out var paramsElement))
                     {
-                        if (paramsElement.ValueKind == JsonValueKind.String)
+                        if (paramsElement.ValueKind == JsonValueKind.Array)
                         {
-                            var paramsString = paramsElement.GetString() ?? "";
-                            
-                            using var paramsDoc = JsonDocument.Parse(paramsString);
-                            
-                            if (paramsDoc.RootElement.ValueKind == JsonValueKind.Array && paramsDoc.RootElement.GetArrayLength() > 0)
+                            if (paramsElement.GetArrayLength() > 0)
                             {
-                                var packageJson = paramsDoc.RootElement[0].GetString() ?? "";
+                                var packageJson = paramsElement[0].GetString() ?? "";
                                 
                                 var package = JsonSerializer.Deserialize<cQuabeFenContent>(packageJson);
                                 if (package == null)
@@ -242,10 +238,10 @@ namespace QuabeFen.Platforms.Windows
                         }
                         else
                         {
-                            Logger.Error("WebMessageReceived - Expected string params for ProcessPackage");
+                            Logger.Error("WebMessageReceived - Expected array params for ProcessPackage");
                             result = new 
                             {
-                                error = "Expected string params for ProcessPackage" 
+                                error = "Expected array params for ProcessPackage" 
                             };
                         }
                     }

@@ -1,0 +1,112 @@
+using System.Globalization;
+using System.Reflection;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Graphics;
+using QuabeFen;
+using Xunit;
+
+namespace ZendeNor.Tests;
+
+/// Customer display (jobs 7, 8, 10): order path, the settings tab's Test, the colour picker, CSS colours.
+public class CustomerScreenTests
+{
+    static AppRun StartWithCustomerScreen()
+    {
+        var app = AppRun.Start(prepare: () =>
+        {
+            Environment.SetEnvironmentVariable("STANDIN_DISPLAYS", "1920x1080,1280x1024");
+            AppSettings.Set("ShowCustomerScreen", true);
+            AppSettings.Set("EnableFullLogging", true); // app.Log below
+        });
+        app.WaitFor(s => s.StartsWith("[CustomerScreenPage] script:") && s.Contains("dynamic-font-styles"));
+        AppRun.Until(() => app.Log.Contains("Iframe navigation monitoring setup complete"), 20000, "the main page's messages");
+        return app;
+    }
+
+    static T Field<T>(object o, string name) =>
+        (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+
+    static Button ButtonWithText(Element root, string text) =>
+        root.GetVisualTreeDescendants().OfType<Button>().First(b => b.Text == text);
+
+    [Fact]
+    public void PosOrderReachesCustomerScreen()
+    {
+        using var app = StartWithCustomerScreen();
+        app.Send("""{"type":"orderChanged","payload":{"Lines":[{"Selected":false,"Designation":"Coffee","Unity":"1.00","Quantity":"2","Total":"2.00"}],"Total":"2.00"}}""");
+        app.WaitFor(s => s.StartsWith("[CustomerScreenPage] script: ShowDetails(JSON.parse('{\"Lines\":[{\"Selected\":false,\"Designation\":\"Coffee\""));
+    }
+
+    [Fact]
+    public async Task TestButtonSavesTabAndSendsSampleOrder()
+    {
+        using var app = StartWithCustomerScreen();
+        await app.OnUi(() =>
+        {
+            var page = app.MainPage;
+            Field<Picker>(page, "CustomerScreenTemplatePicker").SelectedIndex = 2;
+            Field<Picker>(page, "CustomerScreenLinesPicker").SelectedIndex = 9;
+            Field<Button>(page, "SelectedLineColorButton").BackgroundColor = Colors.Red;
+            ButtonWithText(page, "Reset to Defaults").SendClicked(); // selected line back to cyan/black
+            Field<Button>(page, "NormalLineColorButton").SendClicked(); // the picker opens on white/black
+            var picker = (ColorPickerView)Field<ContentView>(page, "ColorPickerHost").Content;
+            Field<Slider>(picker, "BgAlphaSlider").Value = 128;
+            Field<Button>(picker, "ApplyButton").SendClicked();
+            ButtonWithText(page, "Test").SendClicked();
+        });
+        app.WaitFor(s => s == "[CustomerScreenPage] script: SetTemplate(2, 10);");
+        app.WaitFor(s => s.Contains("ShowDetails(") && s.Contains("\"TemplateMessageID\":\"OK\""));
+        Assert.Equal("#80FFFFFF", AppSettings.Get("NormalBackgroundLineColor", ""));
+        Assert.Equal("#FF00FFFF", AppSettings.Get("SelectedBackgroundLineColor", ""));
+    }
+
+    [Fact]
+    public async Task ColorPickerSlidersHexEntriesAndQuickColors()
+    {
+        using var app = AppRun.Start();
+        await app.OnUi(() =>
+        {
+            var picker = new ColorPickerView(Colors.White, Colors.Black, ColorPickerView.LineType.Selected);
+            Color Text() => picker.GetSelectedColors().textColor;
+            Color Background() => picker.GetSelectedColors().backgroundColor;
+
+            // Sliders build the colour, their labels and the hex (#AARRGGBB once alpha is below 255).
+            Field<Slider>(picker, "TextGreenSlider").Value = 0;
+            Assert.Equal(("#FF00FF", "0"), (Field<Entry>(picker, "TextHexEntry").Text, Field<Label>(picker, "TextGreenLabel").Text));
+            Field<Slider>(picker, "TextAlphaSlider").Value = 128;
+            Assert.Equal("#80FF00FF", Field<Entry>(picker, "TextHexEntry").Text);
+
+            // A complete hex, with or without '#', sets the sliders; partial text changes nothing.
+            var bgHex = Field<Entry>(picker, "BgHexEntry");
+            bgHex.Text = "00FF00";
+            Assert.Equal((0d, 255d), (Field<Slider>(picker, "BgRedSlider").Value, Field<Slider>(picker, "BgGreenSlider").Value));
+            bgHex.Text = "#12";
+            Assert.Equal(Colors.Lime, Background());
+
+            // Quick colours go to the text colour first, to the background once its entry had focus.
+            var quick = picker.GetVisualTreeDescendants().OfType<Button>().Where(b => b.CommandParameter is string).ToDictionary(b => (string)b.CommandParameter);
+            quick["#FF0000"].SendClicked();
+            ((IView)bgHex).IsFocused = true;
+            quick["#0000FF"].SendClicked();
+            Assert.Equal((Colors.Red, Colors.Blue), (Text(), Background()));
+
+            Field<Button>(picker, "CancelButton").SendClicked();
+            Assert.Equal((Colors.White, Colors.Black), (Text(), Background()));
+        });
+    }
+
+    [Fact]
+    public void StoredArgbColoursBecomeCssColours()
+    {
+        AppSettings.Set("NormalBackgroundLineColor", "#80FF0000");
+        AppSettings.Set("NormalTextLineColor", "#00FF00");
+        AppSettings.Set("SelectedBackgroundLineColor", "transparent");
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("pt-PT"); // decimal comma
+        var script = FontSettingsHelper.GetFontInjectionScript();
+        CultureInfo.CurrentCulture = culture;
+        Assert.Contains("background-color: rgba(255, 0, 0, 0.502) !important;", script);
+        Assert.Contains("color: #00FF00 !important;", script);
+        Assert.Contains("background-color: transparent !important;", script);
+    }
+}
