@@ -34,6 +34,9 @@ public class AR6BridgeTests
     }
 
     [Fact]
+    public void NoArguments_Exits0() => Assert.Equal(0, Run().code);
+
+    [Fact]
     public void Failures_Exit1()
     {
         Directory.CreateDirectory(Path.Combine(Printers, "P2"));

@@ -35,7 +35,7 @@ public static class WindowHelper
                 // Get saved position and size
                 int savedX = AppSettings.Get("WindowX", -1);
                 int savedY = AppSettings.Get("WindowY", -1);
-                int savedWidth = AppSettings.Get("WindowWidth", 1280);
+                int savedWidth = AppSettings.Get("WindowWidth", 1200);
                 int savedHeight = AppSettings.Get("WindowHeight", 800);
 
                 // WindowY is the AppWindow.Position.Y that MoveAndResize takes back: no toolbar offset
