@@ -55,6 +55,8 @@ public partial class ColorPickerView : ContentView
         // Initialize sliders and hex entries
         SetTextColor(_textColor);
         SetBackgroundColor(_backgroundColor);
+        UpdateTextLabelsAndHex();
+        UpdateBgLabelsAndHex();
         UpdatePreview();
 
         // Set TextHexEntry as the default focus

@@ -51,10 +51,7 @@ namespace Microsoft.Maui.Handlers
 
     public partial class SwitchHandler : ViewHandler<ISwitch, ToggleSwitch>
     {
-        public static IPropertyMapper<ISwitch, SwitchHandler> Mapper = new PropertyMapper<ISwitch, SwitchHandler>(ViewMapper)
-        {
-            [nameof(ISwitch.IsOn)] = (handler, view) => handler.PlatformView.IsOn = view.IsOn,
-        };
+        public static IPropertyMapper<ISwitch, SwitchHandler> Mapper = new PropertyMapper<ISwitch, SwitchHandler>(ViewMapper);
 
         public SwitchHandler() : base(Mapper) { }
         protected override ToggleSwitch CreatePlatformView() => new ToggleSwitch();

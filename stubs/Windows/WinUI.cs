@@ -36,8 +36,6 @@ namespace Windows.System.Profile
 {
     public sealed class AnalyticsVersionInfo
     {
-        public string DeviceFamily => "Windows.Desktop";
-
         /// <summary>major&lt;&lt;48 | minor&lt;&lt;32 | build&lt;&lt;16 | revision of the Windows this stand-in answers as
         /// (STANDIN_WINDOWS_VERSION, default 10.0.19045.0).</summary>
         public string DeviceFamilyVersion
@@ -140,12 +138,10 @@ namespace Microsoft.UI.Windowing
 
     public class OverlappedPresenter : AppWindowPresenter
     {
-        public bool HasBorder { get; private set; } = true;
-        public bool HasTitleBar { get; private set; } = true;
         public bool IsResizable { get; set; } = true;
         public bool IsMaximizable { get; set; } = true;
         public bool IsMinimizable { get; set; } = true;
-        public void SetBorderAndTitleBar(bool hasBorder, bool hasTitleBar) { HasBorder = hasBorder; HasTitleBar = hasTitleBar; }
+        public void SetBorderAndTitleBar(bool hasBorder, bool hasTitleBar) { } // no frame is drawn here
     }
 
     public class AppWindowClosingEventArgs { public bool Cancel { get; set; } }
@@ -319,7 +315,7 @@ namespace Microsoft.UI.Xaml
 
     public delegate void ApplicationInitializationCallback(ApplicationInitializationCallbackParams p);
     public class ApplicationInitializationCallbackParams { }
-    public class LaunchActivatedEventArgs { public string Arguments { get; init; } = ""; }
+    public class LaunchActivatedEventArgs { }
 
     public class Application
     {
@@ -334,7 +330,7 @@ namespace Microsoft.UI.Xaml
         {
             var queue = DispatcherQueue.CreateForCurrentThread();
             callback(new ApplicationInitializationCallbackParams());
-            queue.TryEnqueue(() => Current.OnLaunched(new LaunchActivatedEventArgs { Arguments = string.Join(' ', Environment.GetCommandLineArgs().Skip(1)) }));
+            queue.TryEnqueue(() => Current.OnLaunched(new LaunchActivatedEventArgs()));
             queue.Run();
         }
 
@@ -362,6 +358,5 @@ namespace Microsoft.UI.Xaml.Controls
     {
         public object OnContent { get; set; } = "On";
         public object OffContent { get; set; } = "Off";
-        public bool IsOn { get; set; }
     }
 }

@@ -29,10 +29,16 @@ public class CustomerScreenTests
     static Button ButtonWithText(Element root, string text) =>
         root.GetVisualTreeDescendants().OfType<Button>().First(b => b.Text == text);
 
+    static Microsoft.UI.Windowing.AppWindow AppWindow(Page page) => ((Microsoft.UI.Xaml.Window)page.Window.Handler.PlatformView).AppWindow;
+
     [Fact]
     public void PosOrderReachesCustomerScreen()
     {
         using var app = StartWithCustomerScreen();
+        // The customer window fills the customer monitor (CustomerScreenNumber 1), the main window the other one
+        var customer = AppWindow(app.CustomerPage);
+        Assert.Equal((1920, 0, 1280, 1024), (customer.Position.X, customer.Position.Y, customer.Size.Width, customer.Size.Height));
+        Assert.Equal(0, AppWindow(app.MainPage).Position.X);
         app.Send("""{"type":"orderChanged","payload":{"Lines":[{"Selected":false,"Designation":"Coffee","Unity":"1.00","Quantity":"2","Total":"2.00"}],"Total":"2.00"}}""");
         app.WaitFor(s => s.StartsWith("[CustomerScreenPage] script: ShowDetails(JSON.parse('{\"Lines\":[{\"Selected\":false,\"Designation\":\"Coffee\""));
     }
@@ -70,7 +76,9 @@ public class CustomerScreenTests
             Color Text() => picker.GetSelectedColors().textColor;
             Color Background() => picker.GetSelectedColors().backgroundColor;
 
-            // Sliders build the colour, their labels and the hex (#AARRGGBB once alpha is below 255).
+            // It opens showing the colours it was given; sliders build the colour, their labels and the hex
+            // (#AARRGGBB once alpha is below 255).
+            Assert.Equal(("#FFFFFF", "255", "#000000"), (Field<Entry>(picker, "TextHexEntry").Text, Field<Label>(picker, "TextGreenLabel").Text, Field<Entry>(picker, "BgHexEntry").Text));
             Field<Slider>(picker, "TextGreenSlider").Value = 0;
             Assert.Equal(("#FF00FF", "0"), (Field<Entry>(picker, "TextHexEntry").Text, Field<Label>(picker, "TextGreenLabel").Text));
             Field<Slider>(picker, "TextAlphaSlider").Value = 128;
