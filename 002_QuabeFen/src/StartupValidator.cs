@@ -60,6 +60,14 @@ namespace QuabeFen
             string appDir = Path.GetDirectoryName(exePath) ?? AppDomain.CurrentDomain.BaseDirectory;
             string Text(string key, object arg = null) => string.Format(LocalizationHelper.GetText(key, language), arg);
 
+            // A folder is writable when a file can be created and deleted in it
+            void WriteProbe(string folder)
+            {
+                string probe = Path.Combine(folder, $"write-test-{Guid.NewGuid():N}.tmp");
+                File.WriteAllText(probe, "");
+                File.Delete(probe);
+            }
+
             async Task Step(string key, Func<Task> check)
             {
                 string line = LocalizationHelper.GetText(key, language);
@@ -135,9 +143,7 @@ namespace QuabeFen
                 // Settings and logs are written beside the executable
                 try
                 {
-                    string probe = Path.Combine(appDir, $"write-test-{Guid.NewGuid():N}.tmp");
-                    File.WriteAllText(probe, "");
-                    File.Delete(probe);
+                    WriteProbe(appDir);
                 }
                 catch (Exception ex)
                 {
@@ -174,9 +180,7 @@ namespace QuabeFen
                 try
                 {
                     Directory.CreateDirectory(dataFolder);
-                    string probe = Path.Combine(dataFolder, $"write-test-{Guid.NewGuid():N}.tmp");
-                    File.WriteAllText(probe, "");
-                    File.Delete(probe);
+                    WriteProbe(dataFolder);
                 }
                 catch (Exception ex)
                 {

@@ -86,6 +86,41 @@ public sealed class AppRun : IDisposable
 
     public bool WaitForExit(int timeoutMs = 10000) => _thread.Join(timeoutMs);
 
+    /// <summary>Waits until a condition read on the UI thread holds (queued UI work has run).</summary>
+    public async Task UntilUi(Func<bool> condition, int timeoutSeconds = 10)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(timeoutSeconds); !await OnUi(condition); await Task.Delay(50))
+            Assert.True(DateTime.UtcNow < end, "condition not reached");
+    }
+
+    /// <summary>A private field of the main page (its controls are fields).</summary>
+    public T Field<T>(string name) => Field<T>(MainPage, name);
+
+    public static T Field<T>(object owner, string name) =>
+        (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner);
+
+    /// <summary>A port on this machine's loopback that nothing listens on.</summary>
+    public static int FreePort()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    /// <summary>A page on this machine's loopback: every path answers 200.</summary>
+    public static readonly string Site = Serve();
+
+    private static string Serve()
+    {
+        var http = new System.Net.HttpListener();
+        http.Prefixes.Add($"http://127.0.0.1:{FreePort()}/");
+        http.Start();
+        _ = Task.Run(async () => { while (true) (await http.GetContextAsync()).Response.Close("<html></html>"u8.ToArray(), false); });
+        return http.Prefixes.First();
+    }
+
     public static void Until(Func<bool> condition, int timeoutMs, string what)
     {
         var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);

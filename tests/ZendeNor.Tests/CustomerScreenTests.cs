@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Reflection;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using QuabeFen;
@@ -22,9 +21,6 @@ public class CustomerScreenTests
         AppRun.Until(() => app.Log.Contains("Iframe navigation monitoring setup complete"), 20000, "the main page's messages");
         return app;
     }
-
-    static T Field<T>(object o, string name) =>
-        (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
 
     static Button ButtonWithText(Element root, string text) =>
         root.GetVisualTreeDescendants().OfType<Button>().First(b => b.Text == text);
@@ -50,14 +46,14 @@ public class CustomerScreenTests
         await app.OnUi(() =>
         {
             var page = app.MainPage;
-            Field<Picker>(page, "CustomerScreenTemplatePicker").SelectedIndex = 2;
-            Field<Picker>(page, "CustomerScreenLinesPicker").SelectedIndex = 9;
-            Field<Button>(page, "SelectedLineColorButton").BackgroundColor = Colors.Red;
+            AppRun.Field<Picker>(page, "CustomerScreenTemplatePicker").SelectedIndex = 2;
+            AppRun.Field<Picker>(page, "CustomerScreenLinesPicker").SelectedIndex = 9;
+            AppRun.Field<Button>(page, "SelectedLineColorButton").BackgroundColor = Colors.Red;
             ButtonWithText(page, "Reset to Defaults").SendClicked(); // selected line back to cyan/black
-            Field<Button>(page, "NormalLineColorButton").SendClicked(); // the picker opens on white/black
-            var picker = (ColorPickerView)Field<ContentView>(page, "ColorPickerHost").Content;
-            Field<Slider>(picker, "BgAlphaSlider").Value = 128;
-            Field<Button>(picker, "ApplyButton").SendClicked();
+            AppRun.Field<Button>(page, "NormalLineColorButton").SendClicked(); // the picker opens on white/black
+            var picker = (ColorPickerView)AppRun.Field<ContentView>(page, "ColorPickerHost").Content;
+            AppRun.Field<Slider>(picker, "BgAlphaSlider").Value = 128;
+            AppRun.Field<Button>(picker, "ApplyButton").SendClicked();
             ButtonWithText(page, "Test").SendClicked();
         });
         app.WaitFor(s => s == "[CustomerScreenPage] script: SetTemplate(2, 10);");
@@ -78,16 +74,16 @@ public class CustomerScreenTests
 
             // It opens showing the colours it was given; sliders build the colour, their labels and the hex
             // (#AARRGGBB once alpha is below 255).
-            Assert.Equal(("#FFFFFF", "255", "#000000"), (Field<Entry>(picker, "TextHexEntry").Text, Field<Label>(picker, "TextGreenLabel").Text, Field<Entry>(picker, "BgHexEntry").Text));
-            Field<Slider>(picker, "TextGreenSlider").Value = 0;
-            Assert.Equal(("#FF00FF", "0"), (Field<Entry>(picker, "TextHexEntry").Text, Field<Label>(picker, "TextGreenLabel").Text));
-            Field<Slider>(picker, "TextAlphaSlider").Value = 128;
-            Assert.Equal("#80FF00FF", Field<Entry>(picker, "TextHexEntry").Text);
+            Assert.Equal(("#FFFFFF", "255", "#000000"), (AppRun.Field<Entry>(picker, "TextHexEntry").Text, AppRun.Field<Label>(picker, "TextGreenLabel").Text, AppRun.Field<Entry>(picker, "BgHexEntry").Text));
+            AppRun.Field<Slider>(picker, "TextGreenSlider").Value = 0;
+            Assert.Equal(("#FF00FF", "0"), (AppRun.Field<Entry>(picker, "TextHexEntry").Text, AppRun.Field<Label>(picker, "TextGreenLabel").Text));
+            AppRun.Field<Slider>(picker, "TextAlphaSlider").Value = 128;
+            Assert.Equal("#80FF00FF", AppRun.Field<Entry>(picker, "TextHexEntry").Text);
 
             // A complete hex, with or without '#', sets the sliders; partial text changes nothing.
-            var bgHex = Field<Entry>(picker, "BgHexEntry");
+            var bgHex = AppRun.Field<Entry>(picker, "BgHexEntry");
             bgHex.Text = "00FF00";
-            Assert.Equal((0d, 255d), (Field<Slider>(picker, "BgRedSlider").Value, Field<Slider>(picker, "BgGreenSlider").Value));
+            Assert.Equal((0d, 255d), (AppRun.Field<Slider>(picker, "BgRedSlider").Value, AppRun.Field<Slider>(picker, "BgGreenSlider").Value));
             bgHex.Text = "#12";
             Assert.Equal(Colors.Lime, Background());
 
@@ -98,7 +94,7 @@ public class CustomerScreenTests
             quick["#0000FF"].SendClicked();
             Assert.Equal((Colors.Red, Colors.Blue), (Text(), Background()));
 
-            Field<Button>(picker, "CancelButton").SendClicked();
+            AppRun.Field<Button>(picker, "CancelButton").SendClicked();
             Assert.Equal((Colors.White, Colors.Black), (Text(), Background()));
         });
     }

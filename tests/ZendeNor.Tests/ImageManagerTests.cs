@@ -1,4 +1,3 @@
-using System.Reflection;
 using Microsoft.Maui.Controls;
 using QuabeFen;
 using Xunit;
@@ -21,12 +20,6 @@ public class ImageManagerTests
     private static string[] Cards(ImageManagementPage page) => page.FindByName<FlexLayout>("ImagesContainer").Children
         .OfType<Border>().Select(b => ((Layout)b.Content).Children.OfType<Label>().First().Text).ToArray();
 
-    private static async Task Until(AppRun app, Func<bool> condition)
-    {
-        for (var end = DateTime.UtcNow.AddSeconds(10); !await app.OnUi(condition); await Task.Delay(50))
-            Assert.True(DateTime.UtcNow < end, "condition not reached");
-    }
-
     [Fact]
     public async Task HostedManagerListsImages_DeletesOne_RemovesAllOnlyWhenAnsweredYes()
     {
@@ -36,7 +29,7 @@ public class ImageManagerTests
         using var app = AppRun.Start(() => StartupValidator.SaveValidationSuccess());
         await app.OnUi(() => app.MainPage.GetVisualTreeDescendants().OfType<Button>().First(b => b.Text == "Manage Images").SendClicked());
 
-        var page = (ImageManagementPage)typeof(MainPage).GetField("_embeddedImageManagerPage", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(app.MainPage);
+        var page = (ImageManagementPage)app.Field<ImageManagementPage>("_embeddedImageManagerPage");
         Assert.Equal(typeof(MainPage), page.ConfirmDeleteHandler.Method.DeclaringType.DeclaringType); // MainPage asks
         // The host's side, answered as the user would: the question (it names the images), then the result's OK
         var answers = new Queue<bool>(new[] { false, true, true });
@@ -51,11 +44,11 @@ public class ImageManagerTests
         Assert.Equal(new[] { "a.png", "b.jpg" }, Files(Images));
 
         await app.OnUi(() => page.Content.GetVisualTreeDescendants().OfType<Button>().First(b => b.CommandParameter as string == Path.Combine(Images, "a.png")).SendClicked());
-        await Until(app, () => Cards(page).SequenceEqual(new[] { "b.jpg" }));
+        await app.UntilUi(() => Cards(page).SequenceEqual(new[] { "b.jpg" }));
         Assert.Equal(new[] { "b.jpg" }, Files(Images));
 
         await app.OnUi(() => removeAll.SendClicked());
-        await Until(app, () => !removeAll.IsVisible && Cards(page).Length == 0);
+        await app.UntilUi(() => !removeAll.IsVisible && Cards(page).Length == 0);
         Assert.Equal(new[] { "a.png, b.jpg", "a.png", "b.jpg" }, asked);
         Assert.Empty(Files(Images));
         Assert.Equal(LocalizationHelper.GetText("NoImagesUploaded"), await app.OnUi(() => page.FindByName<FlexLayout>("ImagesContainer").Children.OfType<Label>().Single().Text));

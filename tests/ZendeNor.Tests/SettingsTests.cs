@@ -1,5 +1,3 @@
-using System.Net;
-using System.Reflection;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
@@ -14,20 +12,7 @@ namespace ZendeNor.Tests;
 public class SettingsTests
 {
     // A local page for the browser: every path answers 200.
-    private static readonly string Site = Serve();
-
-    private static string Serve()
-    {
-        var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var prefix = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-        probe.Stop();
-        var http = new HttpListener();
-        http.Prefixes.Add(prefix);
-        http.Start();
-        _ = Task.Run(async () => { while (true) { var c = await http.GetContextAsync(); c.Response.Close("<html></html>"u8.ToArray(), false); } });
-        return prefix;
-    }
+    private static readonly string Site = AppRun.Site;
 
     /// <summary>Starts the app (windowed, validation cached) on a local page and waits until that page is shown.</summary>
     private static AppRun Start(bool keepSettings = false)
@@ -41,10 +26,7 @@ public class SettingsTests
         return app;
     }
 
-    private static T F<T>(AppRun app, string name) =>
-        (T)typeof(MainPage).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(app.MainPage);
-
-    private static Task Click(AppRun app, string name) => app.OnUi(() => F<Button>(app, name).SendClicked());
+    private static Task Click(AppRun app, string name) => app.OnUi(() => app.Field<Button>(name).SendClicked());
 
     private static Task Keypad(AppRun app, string keys) => app.OnUi(() =>
     {
@@ -52,39 +34,32 @@ public class SettingsTests
         foreach (var k in keys) buttons.First(b => b.Text == k.ToString()).SendClicked();
     });
 
-    /// <summary>Waits until a condition read on the UI thread holds (queued UI work has run).</summary>
-    private static async Task Until(AppRun app, Func<bool> condition)
-    {
-        for (var end = DateTime.UtcNow.AddSeconds(10); !await app.OnUi(condition); await Task.Delay(50))
-            Assert.True(DateTime.UtcNow < end, "condition not reached");
-    }
-
     private static Task ErrorShown(AppRun app, string key) =>
-        Until(app, () => F<Grid>(app, "ErrorOverlay").IsVisible && F<Label>(app, "ErrorMessageLabel").Text == LocalizationHelper.GetText(key, "pt"));
+        app.UntilUi(() => app.Field<Grid>("ErrorOverlay").IsVisible && app.Field<Label>("ErrorMessageLabel").Text == LocalizationHelper.GetText(key, "pt"));
 
     [Fact]
     public async Task GearOpensStoredValues_ApplySavesUrlAndNavigates_NonHttpIsRefused()
     {
         using var app = Start();
         await Click(app, "ConfigButton");
-        Assert.True(await app.OnUi(() => F<Grid>(app, "ConfigOverlay").IsVisible));
-        Assert.Equal(Site + "pos", await app.OnUi(() => F<Entry>(app, "UrlEntryNew").Text));
+        Assert.True(await app.OnUi(() => app.Field<Grid>("ConfigOverlay").IsVisible));
+        Assert.Equal(Site + "pos", await app.OnUi(() => app.Field<Entry>("UrlEntryNew").Text));
         // No font weight stored: the panel and the customer display agree on Bold.
-        Assert.Equal(1, await app.OnUi(() => F<Picker>(app, "FontWeightPicker").SelectedIndex));
+        Assert.Equal(1, await app.OnUi(() => app.Field<Picker>("FontWeightPicker").SelectedIndex));
         Assert.Contains("font-weight: 700", FontSettingsHelper.GetFontInjectionScript());
 
-        await app.OnUi(() => F<Entry>(app, "UrlEntryNew").Text = "ftp://127.0.0.1/pos");
+        await app.OnUi(() => app.Field<Entry>("UrlEntryNew").Text = "ftp://127.0.0.1/pos");
         await Click(app, "ApplyButton");
         await ErrorShown(app, "NavigationFailure");
         Assert.Equal(Site + "pos", AppSettings.Get("LastUrl"));
 
         await Click(app, "ErrorConfigButton"); // the error's Settings button reopens the panel
-        await Until(app, () => F<Grid>(app, "ConfigOverlay").IsVisible && !F<Grid>(app, "ErrorOverlay").IsVisible);
-        await app.OnUi(() => F<Entry>(app, "UrlEntryNew").Text = Site + "next");
+        await app.UntilUi(() => app.Field<Grid>("ConfigOverlay").IsVisible && !app.Field<Grid>("ErrorOverlay").IsVisible);
+        await app.OnUi(() => app.Field<Entry>("UrlEntryNew").Text = Site + "next");
         await Click(app, "ApplyButton");
         app.WaitFor(s => s == $"[MainPage] navigated: {Site}next true");
         Assert.Equal(Site + "next", AppSettings.Get("LastUrl"));
-        Assert.False(await app.OnUi(() => F<Grid>(app, "ConfigOverlay").IsVisible));
+        Assert.False(await app.OnUi(() => app.Field<Grid>("ConfigOverlay").IsVisible));
     }
 
     [Fact]
@@ -92,37 +67,37 @@ public class SettingsTests
     {
         using var app = Start();
         await Click(app, "ConfigButton");
-        await app.OnUi(() => F<Switch>(app, "PinProtectionSwitch").IsToggled = true);
+        await app.OnUi(() => app.Field<Switch>("PinProtectionSwitch").IsToggled = true);
         foreach (var pin in new[] { "", "123" })
         {
-            await app.OnUi(() => F<Entry>(app, "PinEntry").Text = pin);
+            await app.OnUi(() => app.Field<Entry>("PinEntry").Text = pin);
             await Click(app, "ApplyButton");
             await ErrorShown(app, "PinTooShort");
             await Click(app, "ErrorConfigButton");
             Assert.False(PinHelper.IsPinEnabled());
         }
-        await app.OnUi(() => F<Entry>(app, "PinEntry").Text = "1234");
+        await app.OnUi(() => app.Field<Entry>("PinEntry").Text = "1234");
         await Click(app, "ApplyButton");
-        await Until(app, () => !F<Grid>(app, "ConfigOverlay").IsVisible);
+        await app.UntilUi(() => !app.Field<Grid>("ConfigOverlay").IsVisible);
         Assert.Equal(PinHelper.HashPin("1234"), AppSettings.Get("SecurityPinHash"));
 
         await Click(app, "ConfigButton");
-        Assert.True(await app.OnUi(() => F<Grid>(app, "PinKeypadOverlay").IsVisible && !F<Grid>(app, "ConfigOverlay").IsVisible));
+        Assert.True(await app.OnUi(() => app.Field<Grid>("PinKeypadOverlay").IsVisible && !app.Field<Grid>("ConfigOverlay").IsVisible));
         await Keypad(app, "1243✓");
         await ErrorShown(app, "PinIncorrect");
-        await Until(app, () => F<Grid>(app, "PinKeypadOverlay").IsVisible && !F<Grid>(app, "ConfigOverlay").IsVisible);
+        await app.UntilUi(() => app.Field<Grid>("PinKeypadOverlay").IsVisible && !app.Field<Grid>("ConfigOverlay").IsVisible);
         await Click(app, "ErrorConfigButton");
 
         foreach (var key in new[] { VirtualKey.Number1, VirtualKey.NumberPad2, VirtualKey.Number3, VirtualKey.Number4, VirtualKey.Enter })
             await app.PressKey(key); // the physical keyboard
-        await Until(app, () => F<Grid>(app, "ConfigOverlay").IsVisible && !F<Grid>(app, "PinKeypadOverlay").IsVisible);
+        await app.UntilUi(() => app.Field<Grid>("ConfigOverlay").IsVisible && !app.Field<Grid>("PinKeypadOverlay").IsVisible);
 
-        await app.OnUi(() => F<Switch>(app, "PinProtectionSwitch").IsToggled = false);
+        await app.OnUi(() => app.Field<Switch>("PinProtectionSwitch").IsToggled = false);
         await Click(app, "ApplyButton");
-        await Until(app, () => !F<Grid>(app, "ConfigOverlay").IsVisible);
+        await app.UntilUi(() => !app.Field<Grid>("ConfigOverlay").IsVisible);
         Assert.False(PinHelper.IsPinEnabled());
         await Click(app, "ConfigButton");
-        Assert.True(await app.OnUi(() => F<Grid>(app, "ConfigOverlay").IsVisible));
+        Assert.True(await app.OnUi(() => app.Field<Grid>("ConfigOverlay").IsVisible));
     }
 
     [Fact]
@@ -132,15 +107,15 @@ public class SettingsTests
         using (var app = Start())
         {
             await Click(app, "ConfigButton");
-            await app.OnUi(() => F<Picker>(app, "LanguagePicker").SelectedIndex = 1);
-            Assert.Equal(("Address:", "Apply changes"), await app.OnUi(() => (F<Label>(app, "UrlLabel").Text, F<Button>(app, "ApplyButton").Text)));
-            await Until(app, () => ((Microsoft.UI.Xaml.Window)app.MainPage.Window.Handler.PlatformView).Title == title);
-            await app.OnUi(() => F<Picker>(app, "LanguagePicker").SelectedIndex = 2);
-            Assert.Equal("Aplicar cambios", await app.OnUi(() => F<Button>(app, "ApplyButton").Text));
+            await app.OnUi(() => app.Field<Picker>("LanguagePicker").SelectedIndex = 1);
+            Assert.Equal(("Address:", "Apply changes"), await app.OnUi(() => (app.Field<Label>("UrlLabel").Text, app.Field<Button>("ApplyButton").Text)));
+            await app.UntilUi(() => ((Microsoft.UI.Xaml.Window)app.MainPage.Window.Handler.PlatformView).Title == title);
+            await app.OnUi(() => app.Field<Picker>("LanguagePicker").SelectedIndex = 2);
+            Assert.Equal("Aplicar cambios", await app.OnUi(() => app.Field<Button>("ApplyButton").Text));
         }
         using (var app = Start(keepSettings: true))
         {
-            Assert.Equal((2, "Dirección:"), await app.OnUi(() => (F<Picker>(app, "LanguagePicker").SelectedIndex, F<Label>(app, "UrlLabel").Text)));
+            Assert.Equal((2, "Dirección:"), await app.OnUi(() => (app.Field<Picker>("LanguagePicker").SelectedIndex, app.Field<Label>("UrlLabel").Text)));
         }
     }
 
@@ -153,21 +128,21 @@ public class SettingsTests
             await Click(app, "ConfigButton");
             await app.OnUi(() =>
             {
-                F<Entry>(app, "UrlEntryNew").Text = Site + "saved";
-                F<Picker>(app, "LanguagePicker").SelectedIndex = 1;
-                F<Switch>(app, "FullscreenStartupSwitch").IsToggled = true;
-                F<Switch>(app, "XmlPrintersSwitch").IsToggled = true;
-                F<Switch>(app, "FullLoggingSwitch").IsToggled = true;
-                F<Switch>(app, "PinProtectionSwitch").IsToggled = true;
-                F<Entry>(app, "PinEntry").Text = "4321";
-                F<Switch>(app, "ShowCustomerScreenSwitch").IsToggled = true;
-                F<Picker>(app, "CustomerScreenTemplatePicker").SelectedIndex = 2;
-                F<Picker>(app, "CustomerScreenLinesPicker").SelectedIndex = 9;
-                F<Picker>(app, "CustomerScreenEffectPicker").SelectedIndex = 1;
-                F<Picker>(app, "FontFamilyPicker").SelectedIndex = 3;
-                F<Picker>(app, "FontSizePicker").SelectedIndex = 4;
-                F<Picker>(app, "FontWeightPicker").SelectedIndex = 2;
-                F<Button>(app, "NormalLineColorButton").BackgroundColor = colour; // what the colour picker sets
+                app.Field<Entry>("UrlEntryNew").Text = Site + "saved";
+                app.Field<Picker>("LanguagePicker").SelectedIndex = 1;
+                app.Field<Switch>("FullscreenStartupSwitch").IsToggled = true;
+                app.Field<Switch>("XmlPrintersSwitch").IsToggled = true;
+                app.Field<Switch>("FullLoggingSwitch").IsToggled = true;
+                app.Field<Switch>("PinProtectionSwitch").IsToggled = true;
+                app.Field<Entry>("PinEntry").Text = "4321";
+                app.Field<Switch>("ShowCustomerScreenSwitch").IsToggled = true;
+                app.Field<Picker>("CustomerScreenTemplatePicker").SelectedIndex = 2;
+                app.Field<Picker>("CustomerScreenLinesPicker").SelectedIndex = 9;
+                app.Field<Picker>("CustomerScreenEffectPicker").SelectedIndex = 1;
+                app.Field<Picker>("FontFamilyPicker").SelectedIndex = 3;
+                app.Field<Picker>("FontSizePicker").SelectedIndex = 4;
+                app.Field<Picker>("FontWeightPicker").SelectedIndex = 2;
+                app.Field<Button>("NormalLineColorButton").BackgroundColor = colour; // what the colour picker sets
             });
             await Click(app, "ApplyButton");
             app.WaitFor(s => s == $"[MainPage] navigated: {Site}saved true");
@@ -176,13 +151,13 @@ public class SettingsTests
         {
             await Click(app, "ConfigButton");
             await Keypad(app, "4321✓");
-            await Until(app, () => F<Grid>(app, "ConfigOverlay").IsVisible);
-            var shown = await app.OnUi(() => (F<Entry>(app, "UrlEntryNew").Text, F<Picker>(app, "LanguagePicker").SelectedIndex,
+            await app.UntilUi(() => app.Field<Grid>("ConfigOverlay").IsVisible);
+            var shown = await app.OnUi(() => (app.Field<Entry>("UrlEntryNew").Text, app.Field<Picker>("LanguagePicker").SelectedIndex,
                 string.Concat(new[] { "FullscreenStartupSwitch", "XmlPrintersSwitch", "FullLoggingSwitch", "PinProtectionSwitch", "ShowCustomerScreenSwitch" }
-                    .Select(n => F<Switch>(app, n).IsToggled ? '1' : '0')),
+                    .Select(n => app.Field<Switch>(n).IsToggled ? '1' : '0')),
                 string.Join(",", new[] { "CustomerScreenTemplatePicker", "CustomerScreenLinesPicker", "CustomerScreenEffectPicker", "FontFamilyPicker", "FontSizePicker", "FontWeightPicker" }
-                    .Select(n => F<Picker>(app, n).SelectedIndex)),
-                F<Button>(app, "NormalLineColorButton").BackgroundColor.ToArgbHex(true)));
+                    .Select(n => app.Field<Picker>(n).SelectedIndex)),
+                app.Field<Button>("NormalLineColorButton").BackgroundColor.ToArgbHex(true)));
             Assert.Equal((Site + "saved", 1, "11111", "2,9,1,3,4,2", "#80112233"), shown);
         }
     }
@@ -192,9 +167,9 @@ public class SettingsTests
     {
         using var app = Start();
         await Click(app, "ConfigButton");
-        await app.OnUi(() => F<Entry>(app, "UrlEntryNew").Text = Site + "other");
+        await app.OnUi(() => app.Field<Entry>("UrlEntryNew").Text = Site + "other");
         await Click(app, "CancelButton");
-        Assert.False(await app.OnUi(() => F<Grid>(app, "ConfigOverlay").IsVisible));
+        Assert.False(await app.OnUi(() => app.Field<Grid>("ConfigOverlay").IsVisible));
         Assert.Equal(Site + "pos", AppSettings.Get("LastUrl"));
 
         await Click(app, "ConfigButton");

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Reflection;
 using Microsoft.Maui.Controls;
 using QuabeFen;
 using Windows.Graphics;
@@ -14,26 +12,7 @@ public class StartupTests
     private static readonly string[] Checks = { "CheckingWebView2", "CheckingWindowsVersion", "CheckingMemory", "CheckingDiskSpace",
         "CheckingPermissions", "CheckingAR6Bridge", "CheckingDotNetRuntime", "CheckingGraphics", "CheckingWebViewData" };
 
-    private static readonly string Site = Serve();
-
-    /// <summary>A page on this machine's loopback: every path answers 200.</summary>
-    private static string Serve()
-    {
-        var http = new HttpListener();
-        http.Prefixes.Add($"http://127.0.0.1:{FreePort()}/");
-        http.Start();
-        _ = Task.Run(async () => { while (true) (await http.GetContextAsync()).Response.Close("<html></html>"u8.ToArray(), false); });
-        return http.Prefixes.First();
-    }
-
-    private static int FreePort()
-    {
-        var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
+    private static readonly string Site = AppRun.Site;
 
     private static AppRun Start(string url, bool cached, Action more = null, bool keepSettings = false) => AppRun.Start(() =>
     {
@@ -41,15 +20,6 @@ public class StartupTests
         if (cached) StartupValidator.SaveValidationSuccess();
         more?.Invoke();
     }, keepSettings);
-
-    private static T F<T>(AppRun app, string name) =>
-        (T)typeof(MainPage).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(app.MainPage);
-
-    private static async Task Until(AppRun app, Func<bool> condition)
-    {
-        for (var end = DateTime.UtcNow.AddSeconds(20); !await app.OnUi(condition); await Task.Delay(50))
-            Assert.True(DateTime.UtcNow < end, "condition not reached");
-    }
 
     private static Microsoft.UI.Windowing.AppWindow Window(AppRun app) =>
         ((Microsoft.UI.Xaml.Window)app.MainPage.Window.Handler.PlatformView).AppWindow;
@@ -60,8 +30,8 @@ public class StartupTests
         using (var app = Start(Site + "pos", cached: false))
         {
             app.WaitFor(s => s == $"[MainPage] navigated: {Site}pos true");
-            await Until(app, () => F<WebView>(app, "MainWebView").IsVisible && !F<VisualElement>(app, "LoadingView").IsVisible);
-            var progress = (await app.OnUi(() => F<Label>(app, "LoadingSubtitleLabel").Text)).Split('\n');
+            await app.UntilUi(() => app.Field<WebView>("MainWebView").IsVisible && !app.Field<VisualElement>("LoadingView").IsVisible, 20);
+            var progress = (await app.OnUi(() => app.Field<Label>("LoadingSubtitleLabel").Text)).Split('\n');
             foreach (var check in Checks) Assert.Contains(LocalizationHelper.GetText(check) + " ✓", progress);
             Assert.Contains("✓ " + LocalizationHelper.GetText("ValidationPassed"), progress);
             Assert.True(StartupValidator.HasPassedValidation());
@@ -77,26 +47,26 @@ public class StartupTests
     [Fact]
     public async Task FailedNavigationShowsTheErrorWithTheSettingsButton()
     {
-        var closed = $"http://127.0.0.1:{FreePort()}/";
+        var closed = $"http://127.0.0.1:{AppRun.FreePort()}/";
         using var app = Start(closed, cached: true);
         app.WaitFor(s => s == $"[MainPage] navigated: {closed} false");
-        await Until(app, () => F<Grid>(app, "ErrorOverlay").IsVisible
-            && F<Label>(app, "ErrorMessageLabel").Text == LocalizationHelper.GetText("NavigationFailure")
-            && F<Button>(app, "ErrorConfigButton").Text == LocalizationHelper.GetText("ConfigSettings"));
-        await app.OnUi(() => F<Button>(app, "ErrorConfigButton").SendClicked());
-        await Until(app, () => F<Grid>(app, "ConfigOverlay").IsVisible);
+        await app.UntilUi(() => app.Field<Grid>("ErrorOverlay").IsVisible
+            && app.Field<Label>("ErrorMessageLabel").Text == LocalizationHelper.GetText("NavigationFailure")
+            && app.Field<Button>("ErrorConfigButton").Text == LocalizationHelper.GetText("ConfigSettings"), 20);
+        await app.OnUi(() => app.Field<Button>("ErrorConfigButton").SendClicked());
+        await app.UntilUi(() => app.Field<Grid>("ConfigOverlay").IsVisible, 20);
     }
 
     [Fact]
     public async Task FirstStartWithoutUrlOpensSettings_ForceRevalidationClearsTheCache()
     {
         using var app = Start("", cached: false);
-        await Until(app, () => F<Grid>(app, "ConfigOverlay").IsVisible);
+        await app.UntilUi(() => app.Field<Grid>("ConfigOverlay").IsVisible, 20);
         Assert.True(StartupValidator.HasPassedValidation());
 
-        await app.OnUi(() => F<Button>(app, "ForceRevalidationButton").SendClicked());
-        await Until(app, () => F<Grid>(app, "ErrorOverlay").IsVisible
-            && F<Label>(app, "ErrorMessageLabel").Text == LocalizationHelper.GetText("RevalidationMessage"));
+        await app.OnUi(() => app.Field<Button>("ForceRevalidationButton").SendClicked());
+        await app.UntilUi(() => app.Field<Grid>("ErrorOverlay").IsVisible
+            && app.Field<Label>("ErrorMessageLabel").Text == LocalizationHelper.GetText("RevalidationMessage"), 20);
         Assert.False(StartupValidator.HasPassedValidation());
     }
 
@@ -113,11 +83,11 @@ public class StartupTests
         using var app = Start(Site + "pos", cached: false, () => StandInSystem("10.0.17134.0", ""));
         try
         {
-            await Until(app, () => F<Button>(app, "ManualInstallButton").IsVisible);
-            var shown = await app.OnUi(() => F<Label>(app, "LoadingSubtitleLabel").Text);
+            await app.UntilUi(() => app.Field<Button>("ManualInstallButton").IsVisible, 20);
+            var shown = await app.OnUi(() => app.Field<Label>("LoadingSubtitleLabel").Text);
             Assert.Contains(LocalizationHelper.GetText("WebView2NotInstalled"), shown);
             Assert.Contains(string.Format(LocalizationHelper.GetText("WindowsBuildTooOld"), 17134), shown);
-            Assert.False(F<bool>(app, "_isValidationComplete") || StartupValidator.HasPassedValidation());
+            Assert.False(app.Field<bool>("_isValidationComplete") || StartupValidator.HasPassedValidation());
         }
         finally { StandInSystem(null, null); }
     }
@@ -154,18 +124,18 @@ public class StartupTests
         using (var app = Start(Site, cached: true, twoDisplays))
         {
             await app.OnUi(() => Window(app).MoveAndResize(new RectInt32(300, 200, 800, 600))); // placed by the user
-            await app.OnUi(() => F<Button>(app, "ExitButton").SendClicked());
+            await app.OnUi(() => app.Field<Button>("ExitButton").SendClicked());
             Assert.True(app.WaitForExit());
         }
         using (var app = Start(null, cached: true, twoDisplays, keepSettings: true))
         {
-            await Until(app, () => Window(app).Position.Equals(new PointInt32(300, 200)));
+            await app.UntilUi(() => Window(app).Position.Equals(new PointInt32(300, 200)), 20);
             // Dragged onto the second monitor; switching to windowed (Apply) puts it back where it was saved there
             AppSettings.Set("WindowX", 2100);
             await app.OnUi(() => Window(app).Move(new PointInt32(2000, 50)));
-            await app.OnUi(() => F<Button>(app, "ConfigButton").SendClicked());
-            await app.OnUi(() => F<Button>(app, "ApplyButton").SendClicked());
-            await Until(app, () => Window(app).Position.Equals(new PointInt32(2100, 200)));
+            await app.OnUi(() => app.Field<Button>("ConfigButton").SendClicked());
+            await app.OnUi(() => app.Field<Button>("ApplyButton").SendClicked());
+            await app.UntilUi(() => Window(app).Position.Equals(new PointInt32(2100, 200)), 20);
         }
     }
 }
