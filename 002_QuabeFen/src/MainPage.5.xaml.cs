@@ -319,7 +319,7 @@ public partial class MainPage : ContentPage
     /// and colour settings. In both cases the panel stays open. As an async void handler, it must
     /// catch everything itself.
     /// </summary>
-    internal async void OnApplyChangesClicked(object? sender, EventArgs e)
+    private async void OnApplyChangesClicked(object? sender, EventArgs e)
     {
         try
         {

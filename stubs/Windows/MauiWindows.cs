@@ -80,7 +80,7 @@ namespace Microsoft.Maui
             IPlatformApplication.Current = this;
 
             var mauiApp = CreateMauiApp();
-            Services = mauiApp.Services;
+            Services = new StandInDialogs(mauiApp.Services);
             Application = Services.GetRequiredService<IApplication>();
 
             var commands = new CommandMapper<IApplication, ApplicationHandler>(ApplicationHandler.CommandMapper)
@@ -109,13 +109,14 @@ namespace Microsoft.Maui
             handler.SetMauiContext(context);
             window.Handler = handler;
 
-            // The page's own views have no platform here, but every WebView gets its handler from MAUI's registry.
+            // The page's own views have no platform here, but the page gets one (its alerts need it) and every
+            // WebView gets its handler from MAUI's registry.
             var page = (window as Controls.Window)?.Page;
-            foreach (var webView in page?.GetVisualTreeDescendants().OfType<Controls.WebView>() ?? Enumerable.Empty<Controls.WebView>())
+            foreach (var view in page?.GetVisualTreeDescendants().Where(v => v == page || v is Controls.WebView) ?? Enumerable.Empty<IVisualTreeElement>())
             {
-                var viewHandler = (IViewHandler)context.Handlers.GetHandler(webView.GetType());
+                var viewHandler = view == page ? new StandInPageHandler() : (IViewHandler)context.Handlers.GetHandler(view.GetType());
                 viewHandler.SetMauiContext(context);
-                webView.Handler = viewHandler;
+                ((IView)view).Handler = viewHandler;
                 if (viewHandler.PlatformView is WebView2 platform) platform.PageName = page.GetType().Name;
             }
 
@@ -140,6 +141,12 @@ namespace Microsoft.Maui
         }) { }
 
         protected override UI.Xaml.Window CreatePlatformElement() => new UI.Xaml.Window();
+    }
+
+    internal sealed class StandInPageHandler : ViewHandler<IView, UI.Xaml.FrameworkElement>
+    {
+        public StandInPageHandler() : base(ViewMapper) { }
+        protected override UI.Xaml.FrameworkElement CreatePlatformView() => new UI.Xaml.FrameworkElement();
     }
 
     internal sealed class StandInDispatcherProvider : IDispatcherProvider

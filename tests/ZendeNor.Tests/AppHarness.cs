@@ -76,6 +76,20 @@ public sealed class AppRun : IDisposable
         return found;
     }
 
+    private int _dialogsAnswered;
+
+    /// <summary>Waits for the next dialog the host presents on the console (alert, sheet or file picker), types the
+    /// user's answer and returns the dialog's line.</summary>
+    public string Answer(string answer)
+    {
+        string dialog = null;
+        Until(() => (dialog = Output.Where(l => System.Text.RegularExpressions.Regex.IsMatch(l, @"^\[\w+\] (alert|sheet|pick): "))
+            .Skip(_dialogsAnswered).FirstOrDefault()) != null, 20000, "a dialog");
+        _dialogsAnswered++;
+        Send(answer);
+        return dialog;
+    }
+
     public Task OnUi(Action action) => MainThread.InvokeOnMainThreadAsync(action);
     public Task<T> OnUi<T>(Func<T> func) => MainThread.InvokeOnMainThreadAsync(func);
     public Task OnUi(Func<Task> func) => MainThread.InvokeOnMainThreadAsync(func);

@@ -88,6 +88,8 @@ public class StartupTests
             Assert.Contains(LocalizationHelper.GetText("WebView2NotInstalled"), shown);
             Assert.Contains(string.Format(LocalizationHelper.GetText("WindowsBuildTooOld"), 17134), shown);
             Assert.False(app.Field<bool>("_isValidationComplete") || StartupValidator.HasPassedValidation());
+            await app.OnUi(() => app.Field<Button>("ManualInstallButton").SendClicked());
+            app.WaitFor(s => s.StartsWith("[Browser] open: https://developer.microsoft.com/"));
         }
         finally { StandInSystem(null, null); }
     }

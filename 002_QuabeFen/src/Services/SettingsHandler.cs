@@ -1,3 +1,5 @@
+using System.Reflection;
+
 namespace QuabeFen.Services
 {
     /// <summary>
@@ -10,7 +12,7 @@ namespace QuabeFen.Services
         /// </summary>
         public static Task ApplyAllSettingsAsync(MainPage page)
         {
-            page.OnApplyChangesClicked(page, EventArgs.Empty);
+            typeof(MainPage).GetMethod("OnApplyChangesClicked", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(page, new object?[] { page, EventArgs.Empty });
             return Task.CompletedTask;
         }
 
