@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Drawing;
 using System.Reflection;
 using System.Text;
@@ -104,6 +105,45 @@ public class BridgeTests
         Assert.Equal(JsonDocument.Parse(PrinterService.GetLocalPrintersJson()).RootElement.GetRawText(), Ask(app, "GetPrinters").GetRawText());
         Assert.Equal("Unknown method: Nope", Ask(app, "Nope").GetProperty("error").GetString());
         Assert.Single(Directory.GetFiles(p1));
+    }
+
+    [Fact]
+    public void GdiPrinting_GoesThroughTheCupsQueue_IntoItsPrinterFolder()
+    {
+        // The cups-pdf queue PDF (README, .ci/run) writes each job as a PDF file into the printer folder PDF.
+        using var app = Start();
+        var pdf = Printer("PDF");
+        Assert.Contains("PDF", Ask(app, "GetPrinters").EnumerateArray().Select(p => p.GetString()));
+        Assert.True(Ask(app, "TestPrinter", "PDF").GetProperty("isValid").GetBoolean());
+
+        var objects = new[] { "<</Type/Catalog/Pages 2 0 R>>", "<</Type/Pages/Kids[3 0 R 4 0 R]/Count 2/Resources<<>>>>", "<</Type/Page/Parent 2 0 R/MediaBox[0 0 200 200]>>", "<</Type/Page/Parent 2 0 R/MediaBox[0 0 200 200]>>" };
+        var document = new StringBuilder("%PDF-1.4\n");
+        var xref = new StringBuilder("xref\n0 5\n0000000000 65535 f \n");
+        for (var i = 0; i < 4; i++) { xref.Append($"{document.Length:D10} 00000 n \n"); document.Append($"{i + 1} 0 obj{objects[i]}endobj\n"); }
+        document.Append($"{xref}trailer<</Size 5/Root 1 0 R>>\nstartxref\n{document.Length}\n%%EOF\n");
+        var pdfBase64 = Convert.ToBase64String(Encoding.ASCII.GetBytes(document.ToString()));
+        Assert.True(Ask(app, "ProcessPackage", Package(10, "PDF", pdfBase64)).GetProperty("success").GetBoolean());
+        Assert.Equal(2, PdfJobText(pdf).Count(c => c == '\f'));
+
+        // With no printer folder PrintText's RAW path fails, and its plain-text fallback prints through the queue.
+        Directory.Delete(pdf, true);
+        Assert.True(Ask(app, "PrintText", "Hello CUPS\n", "PDF").GetProperty("success").GetBoolean());
+        Assert.Contains("Hello CUPS", PdfJobText(pdf));
+    }
+
+    /// <summary>The text of the one PDF job in a folder (a form feed ends each page), once the job is whole.</summary>
+    private static string PdfJobText(string dir)
+    {
+        string text = null;
+        AppRun.Until(() =>
+        {
+            if (!Directory.Exists(dir) || Directory.GetFiles(dir) is not [var file]) return false;
+            using var pdftotext = Process.Start(new ProcessStartInfo("pdftotext", new[] { file, "-" }) { RedirectStandardOutput = true });
+            text = pdftotext.StandardOutput.ReadToEnd();
+            pdftotext.WaitForExit();
+            return pdftotext.ExitCode == 0;
+        }, 30000, "a whole PDF job");
+        return text;
     }
 
     [Fact]
