@@ -12,7 +12,7 @@ namespace ZendeNor.Tests;
 public sealed class AppRun : IDisposable
 {
     public static readonly string ExeDir = Path.GetDirectoryName(Environment.ProcessPath);
-    public static readonly string PrintersDir = Environment.GetEnvironmentVariable("STANDIN_PRINTERS") ?? Path.Combine(Path.GetTempPath(), $"zendenor-test-printers-{Environment.ProcessId}");
+    public static readonly string PrintersDir = Environment.GetEnvironmentVariable("STANDIN_PRINTERS") ?? Path.Combine(Path.GetTempPath(), "standin-printers");
 
     private readonly LineReader _input = new();
     private readonly LineWriter _output = new();
