@@ -4,7 +4,6 @@
 // (Browser's internal SetDefault). They are presented on the stand-in's console: each prints one line, and the
 // next typed line answers it (an alert: its accept or cancel button; a sheet: one of its buttons; the picker: the
 // chosen file paths, separated by '|').
-using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls.Internals;
 
@@ -15,12 +14,7 @@ namespace Microsoft.Maui
     {
         private readonly IServiceProvider _app;
 
-        internal StandInDialogs(IServiceProvider app)
-        {
-            _app = app;
-            typeof(ApplicationModel.Browser).GetMethod("SetDefault", BindingFlags.NonPublic | BindingFlags.Static)!
-                .Invoke(null, new object[] { new StandInBrowser() });
-        }
+        internal StandInDialogs(IServiceProvider app) { _app = app; }
 
         public object GetService(Type serviceType) => _app.GetService(serviceType);
 
@@ -47,14 +41,14 @@ namespace Microsoft.Maui
             var answer = (await StandInConsole.Ask(page.GetType().Name, "sheet", sheet.Title + string.Concat(buttons.Select(b => $" [{b}]")))).Trim();
             return buttons.Contains(answer) ? answer : sheet.Cancel;
         }
+    }
 
-        private sealed class StandInBrowser : ApplicationModel.IBrowser
+    internal sealed class StandInBrowser : ApplicationModel.IBrowser
+    {
+        public Task<bool> OpenAsync(Uri uri, ApplicationModel.BrowserLaunchOptions options)
         {
-            public Task<bool> OpenAsync(Uri uri, ApplicationModel.BrowserLaunchOptions options)
-            {
-                StandInConsole.Print("Browser", "open", uri.AbsoluteUri);
-                return Task.FromResult(true);
-            }
+            StandInConsole.Print("Browser", "open", uri.AbsoluteUri);
+            return Task.FromResult(true);
         }
     }
 }

@@ -77,6 +77,9 @@ namespace Microsoft.Maui
             // MAUI's MainThread has no public hook on plain net10.0: its own internal one is set here.
             typeof(ApplicationModel.MainThread).GetMethod("SetCustomImplementation", BindingFlags.NonPublic | BindingFlags.Static)!
                 .Invoke(null, new object[] { (Func<bool>)(() => queue.HasThreadAccess), (Action<Action>)(a => queue.TryEnqueue(() => a())) });
+            // The system browser is the host's to open: Browser takes it through its internal default too.
+            typeof(ApplicationModel.Browser).GetMethod("SetDefault", BindingFlags.NonPublic | BindingFlags.Static)!
+                .Invoke(null, new object[] { new StandInBrowser() });
             IPlatformApplication.Current = this;
 
             var mauiApp = CreateMauiApp();
