@@ -21,11 +21,12 @@ namespace QuabeFen
             {
                 AppSettings.CreateDefaultIniFile();
 
-                // XML printers need WebView2 to relax its security checks
+                // XML printers are reached over plain http from the page, so WebView2 allows that
+                // content; certificate and origin checks stay on
                 var useXmlPrinters = AppSettings.Get("UseXmlPrinters", false);
                 if (useXmlPrinters)
                 {
-                    Environment.SetEnvironmentVariable("WEBVIEW2_ADDITIONAL_BROWSER_ARGUMENTS", "--allow-running-insecure-content --disable-web-security --ignore-ssl-errors --ignore-certificate-errors");
+                    Environment.SetEnvironmentVariable("WEBVIEW2_ADDITIONAL_BROWSER_ARGUMENTS", "--allow-running-insecure-content");
                     Logger.Info("WebView2 arguments set via environment variable for XML printers");
                 }
                 else

@@ -146,9 +146,6 @@ namespace QuabeFen
             if (_migrationChecked) return;
             _migrationChecked = true;
 
-            // Initialize with safe defaults to prevent crashes
-            EnsureDefaultsExist();
-            
             if (!File.Exists(IniFilePath))
             {
                 try
@@ -221,6 +218,10 @@ namespace QuabeFen
                     CreateDefaultSettings();
                 }
             }
+
+            // Initialize with safe defaults to prevent crashes
+            // (after the migration above, which runs only while no INI file exists)
+            EnsureDefaultsExist();
         }
 
         /// <summary>
@@ -333,7 +334,9 @@ namespace QuabeFen
             }
             catch (Exception ex)
             {
+                // Rethrown: an empty map would be saved over the user's settings
                 Logger.Error("Failed to load INI settings", ex);
+                throw;
             }
 
             return settings;
@@ -357,7 +360,9 @@ namespace QuabeFen
             }
             catch (Exception ex)
             {
+                // Rethrown so that callers don't report the setting as saved
                 Logger.Error("Failed to save INI settings", ex);
+                throw;
             }
         }
 

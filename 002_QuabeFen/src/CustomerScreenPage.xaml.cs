@@ -100,6 +100,8 @@ public partial class CustomerScreenPage : ContentPage
 
                 _htmlContentToLoad = htmlContent;
 
+                // Subscribed once, however often the page appears
+                CustomerWebView.Navigated -= OnWebViewNavigated;
                 CustomerWebView.Navigated += OnWebViewNavigated;
 
                 // Fire-and-forget: LoadCustomerScreen returns before anything is loaded.

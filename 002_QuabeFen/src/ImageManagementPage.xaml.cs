@@ -221,7 +221,7 @@ namespace QuabeFen
                         // returns false is treated as a cancel.
                         confirm = await MainThread.InvokeOnMainThreadAsync(() => DisplayAlert(
                             LocalizationHelper.GetText("ConfirmDelete", _currentLanguage),
-                            string.Format(LocalizationHelper.GetText("DeletePrinter", _currentLanguage), fileName),
+                            string.Format(LocalizationHelper.GetText("DeleteImage", _currentLanguage), fileName),
                             LocalizationHelper.GetText("Delete", _currentLanguage),
                             LocalizationHelper.GetText("Cancel", _currentLanguage)));
                     }
@@ -230,7 +230,7 @@ namespace QuabeFen
                 {
                     confirm = await MainThread.InvokeOnMainThreadAsync(() => DisplayAlert(
                         LocalizationHelper.GetText("ConfirmDelete", _currentLanguage),
-                        string.Format(LocalizationHelper.GetText("DeletePrinter", _currentLanguage), fileName),
+                        string.Format(LocalizationHelper.GetText("DeleteImage", _currentLanguage), fileName),
                         LocalizationHelper.GetText("Delete", _currentLanguage),
                         LocalizationHelper.GetText("Cancel", _currentLanguage)));
                 }

@@ -514,6 +514,8 @@ public partial class MainPage : ContentPage
                 }
                 finally
                 {
+                    // The field lets go of the source too, or the next Cancel would hit it disposed
+                    Interlocked.CompareExchange(ref _navigationTimeoutCts, null, ctsToDispose);
                     ctsToDispose?.Dispose();
                 }
             }, timeoutToken);
@@ -761,6 +763,7 @@ public partial class MainPage : ContentPage
                 if (platformWebView.CoreWebView2 != null)
                 {
                     platformWebView.CoreWebView2.FrameNavigationCompleted -= OnIframeNavigationCompleted;
+                    platformWebView.CoreWebView2.WebMessageReceived -= OnWebView2MessageReceived;
                     Logger.Info("MainPage - Iframe monitoring cleaned up");
                 }
             }

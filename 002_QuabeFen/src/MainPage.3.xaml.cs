@@ -201,6 +201,9 @@ namespace QuabeFen
                 // Get the *current* state from settings instead of AppWindow
                 bool currentSettingState = AppSettings.Get("IsFullscreen", false);
                 bool newState = !currentSettingState;
+
+                // Leaving fullscreen saves first: the position restore below reads the setting
+                if (!newState) AppSettings.Set("IsFullscreen", false);
                 
                 // Apply the new state to the window
                 SetWindowFullscreen(newState);
@@ -688,6 +691,9 @@ namespace QuabeFen
             
             // Check keyboard availability for virtual keyboard
             CheckKeyboardAvailability();
+
+            // Order messages again after OnDisappearing cleaned the monitoring up
+            if (AppSettings.Get("ShowCustomerScreen", false)) SetupIframeMonitoring();
             
             // Initialize window when the page appears (window should be ready now)
             _ = Task.Run(async () =>

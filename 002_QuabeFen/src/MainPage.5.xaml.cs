@@ -166,7 +166,7 @@ public partial class MainPage : ContentPage
 
         var lastLineCount = -1;
         var lastStatus = '';
-        var observerAttached = false;
+        var observedDoc = null;
 
         function postSnapshot(doc) {
             try {
@@ -182,6 +182,7 @@ public partial class MainPage : ContentPage
     if (!iframe || !iframe.contentWindow || !iframe.contentWindow.document) return false;
 
     var idoc = iframe.contentWindow.document;
+    if (idoc === observedDoc) return true; // already observed
     var root = idoc.body || idoc.documentElement;
     if (!root) return false;
 
@@ -217,6 +218,7 @@ public partial class MainPage : ContentPage
         }
     });
 
+    observedDoc = idoc;
     postSnapshot(doc);
     return true;
 }
@@ -247,8 +249,8 @@ public partial class MainPage : ContentPage
                 } catch (_) {}
             }
 
-            // If not attached, re-attach
-            if (!observerAttached) {
+            // If the iframe's current document is not observed yet, attach
+            if (iframe.contentWindow.document !== observedDoc) {
                 ensureObserver();
             }
         }, 500);

@@ -238,7 +238,7 @@ namespace QuabeFen
             {
                 Text = "🌐 Ready",
                 BackgroundColor = overlayBackground,
-                TextColor = Colors.Black,
+                TextColor = Colors.White,
                 FontSize = 12,
                 Padding = new Thickness(10, 5),
                 HorizontalOptions = LayoutOptions.Center,

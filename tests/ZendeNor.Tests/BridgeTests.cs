@@ -17,8 +17,13 @@ public class BridgeTests
 
     private static AppRun Start()
     {
-        var app = AppRun.Start(() => StartupValidator.SaveValidationSuccess());
-        app.WaitFor(s => s.StartsWith("[MainPage] navigated: "));
+        var app = AppRun.Start(() =>
+        {
+            AppSettings.Set("LastUrl", AppRun.Site + "pos");
+            AppSettings.Set("EnableFullLogging", true); // app.Log
+            StartupValidator.SaveValidationSuccess();
+        });
+        app.WaitFor(s => s == $"[MainPage] navigated: {AppRun.Site}pos true");
         return app;
     }
 
@@ -104,6 +109,13 @@ public class BridgeTests
         Assert.Equal(PrinterService.GetLocalPrintersJson(), Ask(app, "ProcessPackage", Package(5)).GetProperty("printers").GetString());
         Assert.Equal(JsonDocument.Parse(PrinterService.GetLocalPrintersJson()).RootElement.GetRawText(), Ask(app, "GetPrinters").GetRawText());
         Assert.Equal("Unknown method: Nope", Ask(app, "Nope").GetProperty("error").GetString());
+        Assert.Single(Directory.GetFiles(p1));
+
+        // A page of another origin in the browser gets no answer and prints nothing
+        app.OnUi(() => app.Field<Microsoft.Maui.Controls.WebView>("MainWebView").Source = "data:text/html,other").Wait();
+        app.WaitFor(s => s.StartsWith("[MainPage] navigated: data:text/html,other"));
+        app.Send(JsonSerializer.Serialize(new { id = 0, method = "PrintText", @params = new[] { "Hi\n", "P1" } }));
+        AppRun.Until(() => app.Log.Contains("WebMessageReceived - Message from 'data:text/html,other' ignored"), 20000, "the refusal");
         Assert.Single(Directory.GetFiles(p1));
     }
 

@@ -79,7 +79,7 @@ public class SettingsTests
         await app.OnUi(() => app.Field<Entry>("PinEntry").Text = "1234");
         await Click(app, "ApplyButton");
         await app.UntilUi(() => !app.Field<Grid>("ConfigOverlay").IsVisible);
-        Assert.Equal(PinHelper.HashPin("1234"), AppSettings.Get("SecurityPinHash"));
+        Assert.True(PinHelper.VerifyPin("1234", AppSettings.Get("SecurityPinHash")));
 
         await Click(app, "ConfigButton");
         Assert.True(await app.OnUi(() => app.Field<Grid>("PinKeypadOverlay").IsVisible && !app.Field<Grid>("ConfigOverlay").IsVisible));
@@ -159,6 +159,8 @@ public class SettingsTests
                     .Select(n => app.Field<Picker>(n).SelectedIndex)),
                 app.Field<Button>("NormalLineColorButton").BackgroundColor.ToArgbHex(true)));
             Assert.Equal((Site + "saved", 1, "11111", "2,9,1,3,4,2", "#80112233"), shown);
+            // XML printers may reach http printers from the page, but the browser keeps its certificate and origin checks
+            Assert.Equal("--allow-running-insecure-content", Environment.GetEnvironmentVariable("WEBVIEW2_ADDITIONAL_BROWSER_ARGUMENTS"));
         }
     }
 
@@ -187,10 +189,13 @@ public class SettingsTests
 
         var hash = PinHelper.HashPin("1234");
         Assert.NotEqual("1234", hash);
-        Assert.Equal(hash, PinHelper.HashPin("1234"));
+        Assert.NotEqual(hash, PinHelper.HashPin("1234")); // salted: the stored value gives no lookup of the PIN
         Assert.True(PinHelper.VerifyPin("1234", hash));
         Assert.False(PinHelper.VerifyPin("4321", hash) || PinHelper.VerifyPin("", hash));
         Assert.True(PinHelper.VerifyPin("9999", "")); // no PIN stored: nothing to guard
+        // A PIN stored before salting still opens the settings
+        var stored = Convert.ToBase64String(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes("1234PIN_HASH_KEY_PLACEHOLDER")));
+        Assert.True(PinHelper.VerifyPin("1234", stored) && !PinHelper.VerifyPin("4321", stored));
     }
 
     [Fact]

@@ -58,6 +58,20 @@ public class StartupTests
     }
 
     [Fact]
+    public async Task PageThatNeverAnswersTimesOutIntoTheError_ThenTheBlankPageLoads()
+    {
+        var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        silent.Start(); // connects, never answers
+        var url = $"http://127.0.0.1:{((System.Net.IPEndPoint)silent.LocalEndpoint).Port}/";
+        using var app = Start(url, cached: true);
+        await app.UntilUi(() => app.Field<Grid>("ErrorOverlay").IsVisible
+            && app.Field<Label>("ErrorMessageLabel").Text == LocalizationHelper.GetText("NavigationTimeout"), 30);
+        app.WaitFor(s => s.StartsWith("[MainPage] navigated: data:text/html"));
+        Assert.DoesNotContain("Navigation completion error", app.Log);
+        silent.Stop();
+    }
+
+    [Fact]
     public async Task FirstStartWithoutUrlOpensSettings_ForceRevalidationClearsTheCache()
     {
         using var app = Start("", cached: false);

@@ -94,6 +94,7 @@ public static class OskHelper
                         CreateNoWindow = true
                     };
 
+                    _oskProcess?.Dispose(); // one closed by hand earlier
                     _oskProcess = Process.Start(processInfo);
                     Logger.Info("OskHelper - OSK launched successfully");
                 }
@@ -147,6 +148,10 @@ public static class OskHelper
             }
             else
             {
+                // An exited process is released too
+                _oskProcess?.Dispose();
+                _oskProcess = null;
+
                 // Try to find and kill any running OSK process
                 var oskProcesses = Process.GetProcessesByName("osk");
                 foreach (var proc in oskProcesses)

@@ -9,15 +9,20 @@ namespace QuabeFen.Helpers;
 public static class PinHelper
 {
     /// <summary>
-    /// Encryption key for PIN hashing (combined with PIN before hashing)
+    /// Encryption key of the unsalted PIN hashes stored before (combined with PIN before hashing)
     /// </summary>
     private const string EncryptionKey = "PIN_HASH_KEY_PLACEHOLDER";
 
     /// <summary>
-    /// Hashes a PIN using SHA-256 with encryption key
+    /// PBKDF2 (SHA-256) iterations for PIN hashing: slow enough that trying every PIN takes long
+    /// </summary>
+    private const int HashIterations = 100_000;
+
+    /// <summary>
+    /// Hashes a PIN using PBKDF2 (SHA-256) with a random salt
     /// </summary>
     /// <param name="pin">The PIN to hash</param>
-    /// <returns>Base64 encoded hash</returns>
+    /// <returns>Base64 encoded salt and hash, as "salt:hash"</returns>
     public static string HashPin(string pin)
     {
         if (string.IsNullOrEmpty(pin))
@@ -25,15 +30,11 @@ public static class PinHelper
 
         try
         {
-            using (SHA256 sha256 = SHA256.Create())
-            {
-                // Combine PIN with encryption key
-                byte[] combinedBytes = Encoding.UTF8.GetBytes(pin + EncryptionKey);
-                byte[] hashBytes = sha256.ComputeHash(combinedBytes);
+            byte[] salt = RandomNumberGenerator.GetBytes(16);
+            byte[] hashBytes = Rfc2898DeriveBytes.Pbkdf2(pin, salt, HashIterations, HashAlgorithmName.SHA256, 32);
 
-                // Convert to Base64 for storage
-                return Convert.ToBase64String(hashBytes);
-            }
+            // Convert to Base64 for storage
+            return Convert.ToBase64String(salt) + ":" + Convert.ToBase64String(hashBytes);
         }
         catch (Exception ex)
         {
@@ -53,8 +54,24 @@ public static class PinHelper
         if (string.IsNullOrEmpty(storedHash))
             return true; // No PIN set, always allow
 
-        string enteredHash = HashPin(enteredPin);
-        return enteredHash == storedHash;
+        string[] parts = storedHash.Split(':');
+        if (parts.Length != 2)
+        {
+            // Stored before salting: SHA-256 of the PIN combined with the encryption key
+            string legacyHash = Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(enteredPin + EncryptionKey)));
+            return !string.IsNullOrEmpty(enteredPin) && legacyHash == storedHash;
+        }
+
+        try
+        {
+            byte[] storedBytes = Convert.FromBase64String(parts[1]);
+            byte[] enteredBytes = Rfc2898DeriveBytes.Pbkdf2(enteredPin ?? "", Convert.FromBase64String(parts[0]), HashIterations, HashAlgorithmName.SHA256, storedBytes.Length);
+            return CryptographicOperations.FixedTimeEquals(enteredBytes, storedBytes);
+        }
+        catch (FormatException)
+        {
+            return false;
+        }
     }
 
     /// <summary>

@@ -929,7 +929,7 @@ namespace QuabeFen.Services
                 // is dropped.
                 printDoc.PrintPage += (sender, e) =>
                 {
-                    var font = new Font("Courier New", 10);
+                    using var font = new Font("Courier New", 10);
                     if (e.Graphics != null)
                     {
                         e.Graphics.DrawString(text, font, Brushes.Black, 0, 0);

@@ -112,7 +112,6 @@ namespace QuabeFen.Platforms.Windows
                         {
                             Logger.Error("InitializeWebView2 - Header injection failed", ex);
                             _isInitialized = false;
-                            throw;
                         }
                     };
                 }
@@ -174,8 +173,9 @@ namespace QuabeFen.Platforms.Windows
                     }
                 ");
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Logger.Error("InitializeWebView2 - WebView2 initialization failed", ex);
                 _isInitialized = false;
             }
         }
@@ -184,6 +184,16 @@ namespace QuabeFen.Platforms.Windows
         {
             try
             {
+                // Only pages of the configured shop's origin may print or start the report bridge
+                var shopUrl = AppSettings.Get("LastUrl", "").Trim();
+                if (!Uri.TryCreate(shopUrl.Contains("://") ? shopUrl : "http://" + shopUrl, UriKind.Absolute, out var shopUri)
+                    || !Uri.TryCreate(e.Source, UriKind.Absolute, out var sourceUri)
+                    || Uri.Compare(shopUri, sourceUri, UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) != 0)
+                {
+                    Logger.Warning($"WebMessageReceived - Message from '{e.Source}' ignored: not the configured page's origin");
+                    return;
+                }
+
                 var message = e.TryGetWebMessageAsString();
 
                 Logger.Info($"WebMessageReceived - Message length: {message?.Length ?? 0}");
@@ -676,14 +686,17 @@ namespace QuabeFen.Platforms.Windows
                     using var process = System.Diagnostics.Process.Start(startInfo);
                     if (process != null)
                     {
+                        // Both pipes are read while waiting: a full pipe would block the bridge before it exits
+                        var outputTask = process.StandardOutput.ReadToEndAsync();
+                        var errorTask = process.StandardError.ReadToEndAsync();
                         if (!process.HasExited)
                         {
                             await process.WaitForExitAsync();
                         }
                         
                         bool success = process.ExitCode == 0;
-                        var output = await process.StandardOutput.ReadToEndAsync();
-                        var error = await process.StandardError.ReadToEndAsync();
+                        var output = await outputTask;
+                        var error = await errorTask;
 
                         Logger.Info($"CallAR6ExeForDocument - Process completed with exit code: {process.ExitCode}");
                         
@@ -920,8 +933,10 @@ namespace QuabeFen.Platforms.Windows
                     }
                 }
                 
-                if (pageBitmaps.Count == 0)
+                // A page that failed to render fails the print rather than going missing from it
+                if (pageBitmaps.Count < pdfDocument.PageCount)
                 {
+                    pageBitmaps.ForEach(b => b.Dispose());
                     return false;
                 }
                 
@@ -998,7 +1013,8 @@ namespace QuabeFen.Platforms.Windows
                     throw new InvalidOperationException("Stream contains no data");
                 }
                 
-                using var ms = new MemoryStream(buffer);
+                // Not disposed: GDI+ reads the bitmap from its stream for as long as the bitmap lives
+                var ms = new MemoryStream(buffer);
                 var bitmap = new System.Drawing.Bitmap(ms);
                 
                 if (bitmap.Width <= 0 || bitmap.Height <= 0)
