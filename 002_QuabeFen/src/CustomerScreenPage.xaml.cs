@@ -26,7 +26,7 @@ public partial class CustomerScreenPage : ContentPage
         LoadCustomerScreen();
     }
 
-    static string Jsx(string s)
+    static string EscapeJs(string s)
     {
         // Backslashes must be doubled before the other replacements, or the backslashes they add
         // would be doubled too. Example: Total "A" becomes Total \"A\". A line break becomes the
@@ -69,18 +69,18 @@ public partial class CustomerScreenPage : ContentPage
 
                 // The values are assigned without var, which makes them page globals. The two
                 // numbers come from int settings and are inserted as they are. Every label goes
-                // through Jsx because it sits inside single quotes.
+                // through EscapeJs because it sits inside single quotes.
                 string templateScript = $@"
 <script type='text/javascript'>
     TemplateID = {templateID};
     LinesPerColumn = {linesPerColumn};
-    RC_Discount = '{Jsx(rcDiscount)}';
-    RC_Total = '{Jsx(rcTotal)}';
-    RC_Tip = '{Jsx(rcTip)}';
-    RC_PartialTotal = '{Jsx(rcPartialTotal)}';
-    RC_ToPay = '{Jsx(rcToPay)}';
-    RC_TotalPayed = '{Jsx(rcTotalPayed)}';
-    RC_Change = '{Jsx(rcChange)}';
+    RC_Discount = '{EscapeJs(rcDiscount)}';
+    RC_Total = '{EscapeJs(rcTotal)}';
+    RC_Tip = '{EscapeJs(rcTip)}';
+    RC_PartialTotal = '{EscapeJs(rcPartialTotal)}';
+    RC_ToPay = '{EscapeJs(rcToPay)}';
+    RC_TotalPayed = '{EscapeJs(rcTotalPayed)}';
+    RC_Change = '{EscapeJs(rcChange)}';
 </script>
 ";
                 int headEndIndex = htmlContent.IndexOf("</head>", StringComparison.OrdinalIgnoreCase);

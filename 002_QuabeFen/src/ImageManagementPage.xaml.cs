@@ -87,10 +87,10 @@ namespace QuabeFen
         private void UpdateButtonVisibility()
         {
             // Remove All is visible only while at least one image is listed.
-            RemoveAllButton.IsVisible = _image_files_have_items();
+            RemoveAllButton.IsVisible = HasImageFiles();
         }
 
-        private bool _image_files_have_items()
+        private bool HasImageFiles()
         {
             return _imageFiles != null && _imageFiles.Count > 0;
         }

@@ -49,9 +49,9 @@ public partial class MainPage : ContentPage
             }
 
             string lastUrl = AppSettings.Get("LastUrl", "");
-            if (UrlEntryNew != null)
+            if (UrlEntry != null)
             {
-                UrlEntryNew.Text = lastUrl;
+                UrlEntry.Text = lastUrl;
                 Logger.Info($"LoadSettingsIntoUI - Setting URL field to saved value: '{lastUrl}'");
             }
 

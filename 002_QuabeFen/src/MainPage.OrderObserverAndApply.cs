@@ -342,7 +342,7 @@ public partial class MainPage : ContentPage
             }
 
             // Get and save URL from configuration panel (allow empty URL)
-            string? url = UrlEntryNew?.Text?.Trim();
+            string? url = UrlEntry?.Text?.Trim();
             if (string.IsNullOrEmpty(url))
             {
                 // Save empty URL - WebView will remain blank

@@ -95,9 +95,9 @@ namespace QuabeFen
                 }
                 
                 // Update URL entry placeholder
-                if (UrlEntryNew != null)
+                if (UrlEntry != null)
                 {
-                    UrlEntryNew.Placeholder = LocalizationHelper.GetText("UrlPlaceholder", languageCode);
+                    UrlEntry.Placeholder = LocalizationHelper.GetText("UrlPlaceholder", languageCode);
                 }
 
                 // Update status label if it contains "Ready"
@@ -604,7 +604,7 @@ namespace QuabeFen
         {
             try
             {
-                var url = UrlEntryNew?.Text?.Trim() ?? "";
+                var url = UrlEntry?.Text?.Trim() ?? "";
                 if (string.IsNullOrEmpty(url))
                 {
                     Logger.Info("Empty URL entered");

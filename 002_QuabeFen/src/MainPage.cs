@@ -29,7 +29,7 @@ namespace QuabeFen
         private Grid TabContentContainer;
         private Grid GeneralTabContent;
         private Label UrlLabel;
-        private Entry UrlEntryNew;
+        private Entry UrlEntry;
         private Label LanguageLabel;
         private Picker LanguagePicker;
         private Label FullscreenLabel;
@@ -390,7 +390,7 @@ namespace QuabeFen
             UrlLabel.WidthRequest = 190;
             GeneralTabContent.Children.Add(UrlLabel);
 
-            UrlEntryNew = new Entry
+            UrlEntry = new Entry
             {
                 Text = "http://localhost/peltetor4/MainPage.aspx",
                 TextColor = Colors.Black,
@@ -400,11 +400,11 @@ namespace QuabeFen
                 VerticalOptions = LayoutOptions.Center,
                 HorizontalOptions = LayoutOptions.Fill
             };
-            Grid.SetRow(UrlEntryNew, 0);
-            Grid.SetColumn(UrlEntryNew, 1);
-            UrlEntryNew.Focused += OnUrlEntryFocused;
-            UrlEntryNew.Unfocused += OnUrlEntryUnfocused;
-            GeneralTabContent.Children.Add(UrlEntryNew);
+            Grid.SetRow(UrlEntry, 0);
+            Grid.SetColumn(UrlEntry, 1);
+            UrlEntry.Focused += OnUrlEntryFocused;
+            UrlEntry.Unfocused += OnUrlEntryUnfocused;
+            GeneralTabContent.Children.Add(UrlEntry);
 
             LanguageLabel = CreateLabel("Idioma:", 1, 0);
             LanguageLabel.WidthRequest = 190;

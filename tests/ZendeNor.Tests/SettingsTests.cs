@@ -43,19 +43,19 @@ public class SettingsTests
         using var app = Start();
         await Click(app, "ConfigButton");
         Assert.True(await app.OnUi(() => app.Field<Grid>("ConfigOverlay").IsVisible));
-        Assert.Equal(Site + "pos", await app.OnUi(() => app.Field<Entry>("UrlEntryNew").Text));
+        Assert.Equal(Site + "pos", await app.OnUi(() => app.Field<Entry>("UrlEntry").Text));
         // No font weight stored: the panel and the customer display agree on Bold.
         Assert.Equal(1, await app.OnUi(() => app.Field<Picker>("FontWeightPicker").SelectedIndex));
         Assert.Contains("font-weight: 700", FontSettingsHelper.GetFontInjectionScript());
 
-        await app.OnUi(() => app.Field<Entry>("UrlEntryNew").Text = "ftp://127.0.0.1/pos");
+        await app.OnUi(() => app.Field<Entry>("UrlEntry").Text = "ftp://127.0.0.1/pos");
         await Click(app, "ApplyButton");
         await ErrorShown(app, "NavigationFailure");
         Assert.Equal(Site + "pos", AppSettings.Get("LastUrl"));
 
         await Click(app, "ErrorConfigButton"); // the error's Settings button reopens the panel
         await app.UntilUi(() => app.Field<Grid>("ConfigOverlay").IsVisible && !app.Field<Grid>("ErrorOverlay").IsVisible);
-        await app.OnUi(() => app.Field<Entry>("UrlEntryNew").Text = Site + "next");
+        await app.OnUi(() => app.Field<Entry>("UrlEntry").Text = Site + "next");
         await Click(app, "ApplyButton");
         app.WaitFor(s => s == $"[MainPage] navigated: {Site}next true");
         Assert.Equal(Site + "next", AppSettings.Get("LastUrl"));
@@ -128,7 +128,7 @@ public class SettingsTests
             await Click(app, "ConfigButton");
             await app.OnUi(() =>
             {
-                app.Field<Entry>("UrlEntryNew").Text = Site + "saved";
+                app.Field<Entry>("UrlEntry").Text = Site + "saved";
                 app.Field<Picker>("LanguagePicker").SelectedIndex = 1;
                 app.Field<Switch>("FullscreenStartupSwitch").IsToggled = true;
                 app.Field<Switch>("XmlPrintersSwitch").IsToggled = true;
@@ -152,7 +152,7 @@ public class SettingsTests
             await Click(app, "ConfigButton");
             await Keypad(app, "4321✓");
             await app.UntilUi(() => app.Field<Grid>("ConfigOverlay").IsVisible);
-            var shown = await app.OnUi(() => (app.Field<Entry>("UrlEntryNew").Text, app.Field<Picker>("LanguagePicker").SelectedIndex,
+            var shown = await app.OnUi(() => (app.Field<Entry>("UrlEntry").Text, app.Field<Picker>("LanguagePicker").SelectedIndex,
                 string.Concat(new[] { "FullscreenStartupSwitch", "XmlPrintersSwitch", "FullLoggingSwitch", "PinProtectionSwitch", "ShowCustomerScreenSwitch" }
                     .Select(n => app.Field<Switch>(n).IsToggled ? '1' : '0')),
                 string.Join(",", new[] { "CustomerScreenTemplatePicker", "CustomerScreenLinesPicker", "CustomerScreenEffectPicker", "FontFamilyPicker", "FontSizePicker", "FontWeightPicker" }
@@ -169,7 +169,7 @@ public class SettingsTests
     {
         using var app = Start();
         await Click(app, "ConfigButton");
-        await app.OnUi(() => app.Field<Entry>("UrlEntryNew").Text = Site + "other");
+        await app.OnUi(() => app.Field<Entry>("UrlEntry").Text = Site + "other");
         await Click(app, "CancelButton");
         Assert.False(await app.OnUi(() => app.Field<Grid>("ConfigOverlay").IsVisible));
         Assert.Equal(Site + "pos", AppSettings.Get("LastUrl"));
