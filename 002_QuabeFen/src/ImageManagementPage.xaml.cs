@@ -586,7 +586,7 @@ namespace QuabeFen
                 var win = this.Window;
                 // On Windows, the MAUI window's platform view is a WinUI Window. This stays null
                 // when no handler is attached.
-                var nativeWin = (win?.Handler?.PlatformView as Microsoft.UI.Xaml.Window);
+                var nativeWin = win?.Handler?.PlatformView as Microsoft.UI.Xaml.Window;
                 if (nativeWin != null)
                 {
                     nativeWin.Close();

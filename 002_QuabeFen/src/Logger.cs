@@ -165,7 +165,7 @@ namespace QuabeFen
 
                     if (IsFullLoggingEnabled())
                     {
-                        Info($"Cleaned up {filesToDelete.Count} old log files, kept {10} most recent");
+                        Info($"Cleaned up {filesToDelete.Count} old log files, kept 10 most recent");
                     }
                 }
             }

@@ -351,7 +351,7 @@ public partial class MainPage : ContentPage
         try
         {
             // Create embedded ColorPickerView and host it in the overlay
-            _embeddedColorPickerView = new ColorPickerView(initialTextColor, initialBackgroundColor, lineType == ColorPickerView.LineType.Selected ? ColorPickerView.LineType.Selected : ColorPickerView.LineType.Unselected);
+            _embeddedColorPickerView = new ColorPickerView(initialTextColor, initialBackgroundColor, lineType);
             _embeddedColorPickerView.RequestClose += OnEmbeddedColorPickerRequestClose;
 
             ColorPickerHost.Content = _embeddedColorPickerView;
@@ -373,9 +373,7 @@ public partial class MainPage : ContentPage
             if (_embeddedColorPickerView != null)
             {
                 // Retrieve selected colors and set buttons accordingly
-                var (selectedTextColor, selectedBackgroundColor, currentLineType) = _embeddedColorPickerView.GetSelectedColors();
-                Color textColor = selectedTextColor;
-                Color backgroundColor = selectedBackgroundColor;
+                var (textColor, backgroundColor, currentLineType) = _embeddedColorPickerView.GetSelectedColors();
                 // The target button is chosen from the line type the picker reports when it
                 // closes, not from the button that opened it.
                 if (currentLineType == ColorPickerView.LineType.Selected)

@@ -484,12 +484,6 @@ namespace QuabeFen
             {
                 AppSettings.Set("EnableFullLogging", e.Value);
                 Logger.Info($"Full logging setting changed to: {e.Value} ({Logger.GetLoggingStatus()})");
-                
-                // Resolve the message for the setting change
-                var currentLanguage = AppSettings.Get("AppLanguage", "pt");
-                var message = e.Value 
-                    ? LocalizationHelper.GetText("LoggingEnabledMessage", currentLanguage)
-                    : LocalizationHelper.GetText("LoggingDisabledMessage", currentLanguage);
             }
             catch (Exception ex)
             {
@@ -520,10 +514,6 @@ namespace QuabeFen
             try
             {
                 Logger.Info("Apply button clicked - saving settings");
-
-                // Get current values
-                bool currentFullscreen = AppSettings.Get("IsFullscreen", false);
-                bool selectedFullscreen = FullscreenStartupSwitch.IsToggled;
 
                 // Get current selected language from UI
                 var currentLanguage = (LanguagePicker.SelectedIndex >= 0 && LanguagePicker.SelectedIndex < _languages.Count)
@@ -876,7 +866,7 @@ namespace QuabeFen
                             // Note: VirtualKey represents the physical key, not the character
                             if (key >= Windows.System.VirtualKey.Number0 && key <= Windows.System.VirtualKey.Number9)
                             {
-                                int digit = (int)key - 48; // VirtualKey.Number0 = 48
+                                int digit = key - Windows.System.VirtualKey.Number0;
                                 if (_enteredPin.Length < 6)
                                 {
                                     MainThread.BeginInvokeOnMainThread(() =>
@@ -891,7 +881,7 @@ namespace QuabeFen
                             // Numpad 0-9 (VirtualKey.NumberPad0-9 = 96-105)
                             else if (key >= Windows.System.VirtualKey.NumberPad0 && key <= Windows.System.VirtualKey.NumberPad9)
                             {
-                                int digit = (int)key - 96; // VirtualKey.NumberPad0 = 96
+                                int digit = key - Windows.System.VirtualKey.NumberPad0;
                                 if (_enteredPin.Length < 6)
                                 {
                                     MainThread.BeginInvokeOnMainThread(() =>

@@ -56,13 +56,7 @@ namespace QuabeFen
 
                 // The progress subtitle is shown at start only on the first run. A full validation
                 // later makes it visible anyway.
-                if (!_isFirstRun)
-                {
-                    LoadingSubtitleLabel.IsVisible = false;
-                }
-                else {
-                    LoadingSubtitleLabel.IsVisible = true;
-                }
+                LoadingSubtitleLabel.IsVisible = _isFirstRun;
 
                 // Aplicar configurações
                 LoadAndApplyFullscreenSetting();

@@ -154,8 +154,7 @@ public static class MultiMonitorHelper
         try
         {
             // Trust Win32 API for monitor count
-            int win32MonitorCount = GetSystemMetrics(SM_CMONITORS);
-            return win32MonitorCount;
+            return GetSystemMetrics(SM_CMONITORS);
         }
         catch (Exception ex)
         {

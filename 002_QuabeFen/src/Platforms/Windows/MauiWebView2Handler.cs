@@ -51,16 +51,13 @@ namespace QuabeFen.Platforms.Windows
         {
             if (nativeView != null)
             {
-                if (nativeView?.CoreWebView2 != null)
+                if (nativeView.CoreWebView2 != null)
                 {
                     nativeView.CoreWebView2.WebMessageReceived -= OnWebMessageReceived;
                 }
                 _isInitialized = false;
                 
-                if (nativeView != null)
-                {
-                    base.DisconnectHandler(nativeView);
-                }
+                base.DisconnectHandler(nativeView);
             }
         }
 
@@ -871,12 +868,7 @@ namespace QuabeFen.Platforms.Windows
         {
             try
             {
-                bool nativeSuccess = await TryWindowsPDFPrint(pdfBytes, printerName);
-                if (nativeSuccess)
-                {
-                    return true;
-                }
-                return false;
+                return await TryWindowsPDFPrint(pdfBytes, printerName);
             }
             catch (Exception)
             {
@@ -1002,33 +994,26 @@ namespace QuabeFen.Platforms.Windows
         
         private static async Task<System.Drawing.Bitmap> ConvertStreamToBitmap(global::Windows.Storage.Streams.InMemoryRandomAccessStream stream)
         {
-            try
+            stream.Seek(0);
+            var buffer = new byte[stream.Size];
+            await stream.ReadAsync(buffer.AsBuffer(), (uint)stream.Size, global::Windows.Storage.Streams.InputStreamOptions.None);
+            
+            if (buffer.Length == 0)
             {
-                stream.Seek(0);
-                var buffer = new byte[stream.Size];
-                await stream.ReadAsync(buffer.AsBuffer(), (uint)stream.Size, global::Windows.Storage.Streams.InputStreamOptions.None);
-                
-                if (buffer.Length == 0)
-                {
-                    throw new InvalidOperationException("Stream contains no data");
-                }
-                
-                // Not disposed: GDI+ reads the bitmap from its stream for as long as the bitmap lives
-                var ms = new MemoryStream(buffer);
-                var bitmap = new System.Drawing.Bitmap(ms);
-                
-                if (bitmap.Width <= 0 || bitmap.Height <= 0)
-                {
-                    bitmap.Dispose();
-                    throw new InvalidOperationException("Invalid bitmap dimensions");
-                }
-                
-                return bitmap;
+                throw new InvalidOperationException("Stream contains no data");
             }
-            catch (Exception)
+            
+            // Not disposed: GDI+ reads the bitmap from its stream for as long as the bitmap lives
+            var ms = new MemoryStream(buffer);
+            var bitmap = new System.Drawing.Bitmap(ms);
+            
+            if (bitmap.Width <= 0 || bitmap.Height <= 0)
             {
-                throw;
+                bitmap.Dispose();
+                throw new InvalidOperationException("Invalid bitmap dimensions");
             }
+            
+            return bitmap;
         }
     }
 }
